@@ -1,0 +1,12 @@
+namespace Melmera.Shadowing;
+
+/// <summary>
+/// Low bits for <see cref="InputKeyEvent.Flags"/>.
+/// </summary>
+public static class InputKeyFlags
+{
+    /// <summary>
+    /// Extended key bit.
+    /// </summary>
+    public const ushort Extended = 0x0001;
+}

@@ -1,0 +1,7 @@
+using System.Runtime.InteropServices;
+
+internal static class LinuxNative
+{
+    [DllImport("libc")]
+    internal static extern uint geteuid();
+}

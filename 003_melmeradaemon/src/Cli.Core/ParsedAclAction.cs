@@ -1,0 +1,7 @@
+namespace Melmera.Cli;
+
+internal enum ParsedAclAction
+{
+    Accept,
+    Deny
+}

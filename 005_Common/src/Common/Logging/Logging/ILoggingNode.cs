@@ -1,0 +1,9 @@
+namespace RALRAREX.Logging.Logging
+{
+    public interface ILoggingNode
+    {
+        string Name { get; }
+        LogProvider LogProvider { get; }
+        object Owner { get; }
+    }
+}

@@ -1,0 +1,5 @@
+namespace RALRAREX.Logging.Logging
+{
+    // Event handler
+    public delegate void LogProviderEventHandler(object sender, LogProviderEventArgs args);
+}

@@ -1,0 +1,4 @@
+namespace RALRAREX.Logging.Threads
+{
+    public delegate void MThreadGo(IThreadOrTask nt);
+}

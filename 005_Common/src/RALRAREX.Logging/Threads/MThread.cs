@@ -1,0 +1,289 @@
+using RALRAREX.Logging.Exceptions;
+using RALRAREX.Logging.Logging;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Diagnostics;
+
+namespace RALRAREX.Logging.Threads
+{
+    /// <summary>A simple c# threadmanager with clever support for m threads mangement issue</summary>
+    public class MThread : IThreadOrTask, ILoggingNode
+    {
+        private Thread _thread;
+
+        private MThreadGo _goMethod;
+
+        /// <summary>Events are not threadsafe. Lock must be acquired before call Invoke() async</summary>
+        public event Action<IThreadOrTask> FlaggedToStop;
+
+        private string _customName;
+
+        private Stopwatch _flagToStopSW;
+
+        public object Owner { get; private set; }
+
+        /// <summary>
+        /// if RestartDelaySec &lt; 0 do not restart when IsRunning is over
+        /// </summary>
+        public int RestartDelaySec { get; set; }
+        public MThreadState State { get; private set; }
+
+        public LogProvider LogProvider { get; private set; }
+
+        private string _NameAndId;
+        private object _NameAndIdLocker = new object();
+        public string NameAndId
+        {
+            get
+            {
+                lock (_NameAndIdLocker)
+                {
+                    return _NameAndId;
+                }
+            }
+            set
+            {
+                lock (_NameAndIdLocker)
+                {
+                    _NameAndId = value;
+                }
+            }
+        }
+
+        public string Name
+        {
+            get
+            {
+                return NameAndId;
+            }
+        }
+
+        private AutoResetEvent _threadStarted = new AutoResetEvent(false);
+        
+        /// <summary>Only relevant when thread was started</summary>
+        static long _activeThreads = 0;
+
+        private List<object> _objectsToPulseOnStop = new List<object>();
+
+        private object _stateLock = new object();
+
+        public MThread(MThreadGo go, int restartDelaySec, string name, object owner)
+        {
+            _customName = name;
+            NameAndId = "[" + owner?.GetType().Name + ":" + _customName + ":--]";
+
+            _goMethod = go;
+
+            LogProvider = new LogProvider(this);
+            
+            State = MThreadState.Ready;
+
+            RestartDelaySec = restartDelaySec;
+
+            Owner = owner;
+
+            Priority = ThreadPriority.Normal;
+        }
+
+        public void WaitIfThreadInRunningState(int milliseconds = -1)
+        {
+            lock (_stateLock)
+            {
+                if (State != MThreadState.Running)
+                {
+                    return;
+                }
+
+                bool waked = Monitor.Wait(_stateLock, milliseconds);
+            }
+        }
+
+        public void WaitIfThreadInRunningState(TimeSpan span)
+        {
+            lock(_stateLock)
+            {
+                if(State != MThreadState.Running)
+                {
+                    return;
+                }
+
+                bool waked =  Monitor.Wait(_stateLock, span);
+            }
+        }
+
+        public void FlagToStop()
+        {
+            lock (_stateLock)
+            {
+                _flagToStopSW = Stopwatch.StartNew();
+
+                if (State == MThreadState.Running)
+                {
+                    State = MThreadState.Stopping;
+
+                    if (FlaggedToStop != null)
+                        FlaggedToStop(this);
+
+                    Monitor.PulseAll(_stateLock);
+                    LogProvider.LogTrace("Flag " + NameAndId + " to stop");
+
+                    foreach (var o in _objectsToPulseOnStop)
+                    {
+                        lock (o)
+                        {
+                            Monitor.PulseAll(o);
+                        }
+                    }
+                }
+                else
+                if (State == MThreadState.Ready)
+                {
+                    throw new MException(this, NameAndId + " not started.");
+                }
+            }
+        }
+
+        public void StopAndJoin()
+        {
+            FlagToStop();
+
+            if (State >= MThreadState.Running)
+            {
+                LogProvider.LogTrace("Joining " + NameAndId + " from thread " + Thread.CurrentThread.ManagedThreadId + "...");
+
+                _threadStarted.WaitOne();
+
+                while (_thread.Join(10000) == false)
+                {
+                    LogProvider.LogWarning(NameAndId + " still not joined after " + _flagToStopSW.Elapsed);
+
+                    foreach (var o in _objectsToPulseOnStop)
+                    {
+                        lock (o)
+                        {
+                            Monitor.PulseAll(o);
+                        }
+                    }
+                }
+
+                _thread = null;
+
+                State = MThreadState.Ready;
+
+                LogProvider.LogTrace("End " + NameAndId + " (joined in " + _flagToStopSW.Elapsed + ")");
+
+                LogProvider.LogTrace(Interlocked.Decrement(ref _activeThreads) + " threads active");
+            }
+            else
+            {
+                throw new MException(this, NameAndId + " cannot join a non running thread/task");
+            }
+        }
+
+        public void Start()
+        {
+            lock (_stateLock)
+            {
+                if (State == MThreadState.Ready)
+                {
+                    State = MThreadState.Running;
+
+                    _thread = new Thread(Go)
+                    {
+                        Name = Name,
+                        IsBackground = true
+                    };
+
+                    SetPriority();
+
+                    _thread.Start();
+
+                    LogProvider.LogTrace("Started " + NameAndId);
+                }
+                else
+                {
+                    throw new MException(this, "Cannot start " + NameAndId + " from state '" + State + "'");
+                }
+            }
+        }
+
+        private void SetPriority()
+        {
+            _thread.Priority = Priority;
+
+            if (_thread.Priority != ThreadPriority.Normal)
+            {
+                LogProvider.LogTrace(NameAndId + " priority: " + _thread.Priority);
+            }
+        }
+
+        private void Go()
+        {
+            LogProvider.LogTrace(Interlocked.Increment(ref _activeThreads) + " threads active");
+
+            NameAndId = "[" + Owner?.GetType().Name + ":" + _customName + ":" + Thread.CurrentThread.ManagedThreadId + "]";
+
+            _threadStarted.Set();
+
+            while(IsRunningState)
+            {
+                try
+                {
+                    _goMethod(this);
+
+                    State = MThreadState.Stopping;
+                }
+                catch (System.Exception ex)
+                {
+                    LogProvider.LogExceptionWithMessage(NameAndId +" stopped by exception: ", ex);
+                }
+
+                if (RestartDelaySec < 0 || State != MThreadState.Running)
+                {
+                    LogProvider.LogTrace(NameAndId + " thread worker finished");
+                    break;
+                }
+                if (RestartDelaySec > 0)
+                {
+                    LogProvider.LogInfo("Restarting " + NameAndId + " in " + RestartDelaySec + " s...");
+
+                    WaitIfThreadInRunningState(RestartDelaySec * 1000);
+                }
+                LogProvider.LogInfo("Restarting " + NameAndId + "...");
+            }
+
+            if(State == MThreadState.Running)
+            {
+                LogProvider.LogError(NameAndId +" is now a zombie");
+            }
+
+            State = MThreadState.ReadyToJoin;
+        }
+
+        public bool IsRunningState
+        {
+            get
+            {
+                return State == MThreadState.Running;
+            }
+        }
+
+        /// <summary>Add an object to monitor to pulse it if over for threading flow rapidity</summary>
+        public void AddObjectToPulseOnStop(object obj)
+        {
+            _objectsToPulseOnStop.Add(obj);
+        }
+
+        public ThreadPriority Priority { get; set; }
+
+        public void Wakeup()
+        {
+            lock(_stateLock)
+            {
+                Monitor.PulseAll(_stateLock);
+            }
+        }
+    }
+}

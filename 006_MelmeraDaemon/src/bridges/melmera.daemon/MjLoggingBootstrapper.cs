@@ -1,0 +1,121 @@
+using RALRAREX.Logging.Logging;
+using RALRAREX.Networking;
+using Microsoft.Extensions.Logging;
+using Melmera.Device;
+
+internal static class MjLoggingBootstrapper
+{
+    private const string DaemonLogSubfolder = "logs";
+    private static readonly object Sync = new();
+    private static bool initialized;
+    private static int debugLogsEnabled = 1;
+
+    public static void Initialize(bool enableDebugLogs)
+    {
+        lock (Sync)
+        {
+            if (initialized)
+                return;
+
+            // Windows: file sink under PlatformPaths.DataRoot plus console.
+            // Linux/systemd: console only — journald captures stdout.
+            var isWindows = OperatingSystem.IsWindows();
+
+            Logger.Instance.MaxFilesToKeep = 5;
+            Logger.Instance.LogToFileEnabled = isWindows;
+            Logger.Instance.LogToConsoleEnabled = true;
+
+            if (isWindows)
+            {
+                Logger.Instance.SetBaseDirectoryOverride(PlatformPaths.DataRoot);
+                Logger.Instance.Start(DaemonLogSubfolder);
+                Logger.Log(
+                    $"Melmera logger initialized: folder={Path.Combine(PlatformPaths.DataRoot, DaemonLogSubfolder)} console=true file=true",
+                    LogRecordType.InformationSuccess);
+            }
+            else
+            {
+                Logger.Instance.Start(DaemonLogSubfolder);
+                Logger.Log(
+                    "Melmera logger initialized: console=true file=false (systemd/journald)",
+                    LogRecordType.InformationSuccess);
+            }
+
+            ApplyDebugLogsEnabled(enableDebugLogs, writeAuditLog: false);
+            initialized = true;
+        }
+    }
+
+    public static bool IsDebugLogsEnabled() =>
+        Volatile.Read(ref debugLogsEnabled) != 0;
+
+    public static bool IsLogLevelEnabled(LogLevel logLevel) =>
+        IsDebugLogsEnabled() || logLevel >= LogLevel.Information;
+
+    public static void SetDebugLogsEnabled(bool enabled)
+    {
+        lock (Sync)
+        {
+            ApplyDebugLogsEnabled(enabled, writeAuditLog: initialized);
+        }
+    }
+
+    public static void Shutdown()
+    {
+        lock (Sync)
+        {
+            if (!initialized)
+                return;
+
+            Volatile.Write(ref debugLogsEnabled, 0);
+            NetworkTrace.Configure((Action<NetworkTraceLevel, string>?)null, NetworkTraceLevel.Warning);
+            Logger.Log("Stopping RALRAREX logger.", LogRecordType.InformationSuccess);
+            Logger.Stop();
+            initialized = false;
+        }
+    }
+
+    private static void ApplyDebugLogsEnabled(bool enabled, bool writeAuditLog)
+    {
+        Volatile.Write(ref debugLogsEnabled, enabled ? 1 : 0);
+
+        Action<NetworkTraceLevel, string> networkSink = LogNetworkTrace;
+        NetworkTrace.Configure(networkSink, enabled ? NetworkTraceLevel.Trace : NetworkTraceLevel.Warning);
+
+        Action<DeviceTraceLevel, string> deviceSink = LogDeviceTrace;
+        DeviceTrace.Configure(deviceSink, enabled ? DeviceTraceLevel.Trace : DeviceTraceLevel.Information);
+
+        if (writeAuditLog)
+        {
+            Logger.Log($"Debug logs {(enabled ? "enabled" : "disabled")}.", LogRecordType.InformationSuccess);
+        }
+    }
+
+    private static void LogNetworkTrace(NetworkTraceLevel level, string message)
+    {
+        var recordType = level switch
+        {
+            NetworkTraceLevel.Trace => LogRecordType.Debug,
+            NetworkTraceLevel.Debug => LogRecordType.Debug,
+            NetworkTraceLevel.Information => LogRecordType.InformationSuccess,
+            NetworkTraceLevel.Warning => LogRecordType.Warning,
+            NetworkTraceLevel.Error => LogRecordType.ErrorException,
+            _ => LogRecordType.Debug
+        };
+        Logger.Log($"[RALRAREX.Networking] {message}", recordType);
+    }
+
+    private static void LogDeviceTrace(DeviceTraceLevel level, string message)
+    {
+        var recordType = level switch
+        {
+            DeviceTraceLevel.Trace => LogRecordType.Debug,
+            DeviceTraceLevel.Debug => LogRecordType.Debug,
+            DeviceTraceLevel.Information => LogRecordType.InformationSuccess,
+            DeviceTraceLevel.Warning => LogRecordType.Warning,
+            DeviceTraceLevel.Error => LogRecordType.ErrorException,
+            _ => LogRecordType.Debug
+        };
+        Logger.Log($"[Melmera.Device] {message}", recordType);
+    }
+}
