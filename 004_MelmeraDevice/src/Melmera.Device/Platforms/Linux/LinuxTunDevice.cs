@@ -267,6 +267,10 @@ internal sealed partial class LinuxTunDevice : ITunDevice, IDisposable
             CaptureFirstError(() => LibcInterop.Close(fd), ref firstError);
         }
 
+        // close() does not wake a read() blocked on the TUN fd and the link
+        // outlives it; deleting the link does both.
+        CaptureFirstError(() => LinuxIpConfigurator.DeleteLinkIfExistsAsync(nameForLog, CancellationToken.None).AsTask().Wait(), ref firstError);
+
         // A short bounded join keeps Stop prompt even if the kernel
         // stalled for an unusually long time.
         if (thread is not null)

@@ -20,8 +20,8 @@ namespace RALRAREX.Networking.Internal
                 return false;
 
             var rawType = payload[0];
-            if (rawType < (byte)SecureNodePayloadType.UnreliableDatagram
-                || rawType > (byte)SecureNodePayloadType.DataStreamRelease)
+            if (rawType < (byte)SecureNodePayloadType.Data
+                || rawType > (byte)SecureNodePayloadType.AppChannel)
                 return false;
 
             type = (SecureNodePayloadType)rawType;

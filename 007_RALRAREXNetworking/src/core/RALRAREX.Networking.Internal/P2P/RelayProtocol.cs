@@ -94,7 +94,7 @@ namespace RALRAREX.Networking.Internal
                 return false;
 
             var rawType = payload[0];
-            if (rawType < (byte)NodeMessageType.DataStreamBytes || rawType > (byte)NodeMessageType.UdpCandidates)
+            if (rawType < (byte)NodeMessageType.NoiseHandshakeInit || rawType > (byte)NodeMessageType.PingResponse)
                 return false;
 
             type = (NodeMessageType)rawType;
