@@ -110,4 +110,18 @@ public enum ShadowMessageType : byte
 
     /// <summary>Host → viewer: one encoded audio frame (see <see cref="ShadowAudioCodecs"/>).</summary>
     AudioFrame = 37,
+
+    // Names the daemon's shadowing code uses for the members above.
+    ListRequest = ListSessionsRequest,
+    ListResponse = ListSessionsResponse,
+    StartRequest = StartShadowRequest,
+    StartAccepted = StartShadowAccepted,
+    Accepted = StartShadowAccepted,
+    StartDenied = StartShadowDenied,
+    Stop = StopShadow,
+    SasRequested = SasRequest,
+    FileTransferOffer = FileOffer,
+
+    /// <summary>Periodic stream statistics, of which only the newest matters (the bridge queue coalesces them).</summary>
+    Metrics = StreamStats,
 }
