@@ -20,8 +20,13 @@ public sealed class NodeManagerRelayTests : IAsyncLifetime
 
     internal static string NewKeyPem() => ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256).ExportPkcs8PrivateKeyPem();
 
-    internal static NodeManager NewManager(string pem, RelayServer server, int udpPort = 0) =>
-        new(pem, new RelayEndpoint("127.0.0.1", server.TcpEndpoint.Port), udpPort, [], server.StunEndpoint.Port, new UdpTraversalOptions());
+    /// <summary>A manager on the stand-in; its direct path may only use loopback, or nothing when <paramref name="direct"/> is false.</summary>
+    internal static NodeManager NewManager(string pem, RelayServer server, bool direct = false)
+    {
+        var manager = new NodeManager(pem, new RelayEndpoint("127.0.0.1", server.TcpEndpoint.Port), 0, [], server.StunEndpoint.Port, new UdpTraversalOptions());
+        manager.SetPeerUdpEndpointFilter(endpoint => direct && IPAddress.IsLoopback(endpoint.Address));
+        return manager;
+    }
 
     private static async Task<T> Within<T>(Task<T> task) => await task.WaitAsync(TimeSpan.FromSeconds(10));
 

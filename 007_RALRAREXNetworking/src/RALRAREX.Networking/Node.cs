@@ -41,6 +41,8 @@ public sealed class Node
 
     internal byte[] KeyHash { get; }
 
+    internal UdpPeerPath UdpPath { get; } = new();
+
     /// <summary>Decrypted IP packets from the peer.</summary>
     public event Action<byte[]>? OnPacketReceived;
 
@@ -89,15 +91,18 @@ public sealed class Node
         pendingPings[id] = answered;
         try
         {
+            var direct = manager.ActiveDirectEndpoint(this);
             var started = Stopwatch.GetTimestamp();
             if (!await SendSecureAsync(SecureNodePayloadType.PingRequest, body, cancellationToken).ConfigureAwait(false))
             {
                 throw new InvalidOperationException("No route to the peer.");
             }
 
-            var route = await answered.Task.WaitAsync(timeout, cancellationToken).ConfigureAwait(false);
+            await answered.Task.WaitAsync(timeout, cancellationToken).ConfigureAwait(false);
             LastRoundTripMs = Stopwatch.GetElapsedTime(started).TotalMilliseconds;
-            return new NodePingResult("relay", $"{manager.PrimaryRelayEndpoint.Host}:{manager.PrimaryRelayEndpoint.Port}", LastRoundTripMs);
+            return direct is not null
+                ? new NodePingResult("p2p", direct.ToString(), LastRoundTripMs)
+                : new NodePingResult("relay", $"{manager.PrimaryRelayEndpoint.Host}:{manager.PrimaryRelayEndpoint.Port}", LastRoundTripMs);
         }
         finally
         {
@@ -306,6 +311,9 @@ public sealed class Node
                     pending.TrySetResult(route);
                 }
 
+                break;
+            case SecureNodePayloadType.ProbeNow when ProbeNowCodec.TryDecode(payload, out var probe):
+                manager.OnProbeNow(this, probe);
                 break;
             case SecureNodePayloadType.AppChannel:
                 manager.RaiseAppPayload(this, payload.ToArray());

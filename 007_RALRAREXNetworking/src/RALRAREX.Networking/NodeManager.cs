@@ -22,6 +22,7 @@ public sealed class NodeManager : IAsyncDisposable
     private RelayClient relay;
     private Func<IPEndPoint, bool>? peerUdpEndpointFilter;
     private Task? ticker;
+    private UdpTransport? udp;
 
     public NodeManager(
         string relayPrivateKeyPem,
@@ -64,6 +65,12 @@ public sealed class NodeManager : IAsyncDisposable
     public async Task ConnectAsync(CancellationToken cancellationToken)
     {
         ObjectDisposedException.ThrowIf(lifetime.IsCancellationRequested, this);
+        if (udp is null)
+        {
+            udp = new UdpTransport(this, localUdpPort, announcedEndpoints, traversalOptions);
+            _ = udp.DiscoverAsync(PrimaryRelayEndpoint, relayStunPort);
+        }
+
         ticker ??= Task.Run(TickLoopAsync);
         await RelayConnection.ConnectAsync(cancellationToken).ConfigureAwait(false);
     }
@@ -117,13 +124,21 @@ public sealed class NodeManager : IAsyncDisposable
         return GetKnownUnderlayIpv4Addresses().Contains(text);
     }
 
-    /// <summary>The IPv4 addresses this node reaches outside the tunnel: the relay's.</summary>
+    /// <summary>The IPv4 addresses this node reaches outside the tunnel: the relay's and the peers' direct endpoints.</summary>
     public IReadOnlyCollection<string> GetKnownUnderlayIpv4Addresses()
     {
         var addresses = new HashSet<string>(StringComparer.Ordinal);
         if (RelayConnection.RemoteAddress is { } relayAddress)
         {
             addresses.Add((relayAddress.IsIPv4MappedToIPv6 ? relayAddress.MapToIPv4() : relayAddress).ToString());
+        }
+
+        foreach (var node in Nodes)
+        {
+            if (node.UdpPath.ActiveEndpoint is { } endpoint)
+            {
+                addresses.Add(endpoint.Address.ToString());
+            }
         }
 
         return addresses.Where(a => IPAddress.Parse(a).AddressFamily == AddressFamily.InterNetwork).ToArray();
@@ -133,38 +148,69 @@ public sealed class NodeManager : IAsyncDisposable
     {
         var current = RelayConnection;
         var relayText = $"{current.Endpoint.Host}:{current.Endpoint.Port}";
-        var peers = Nodes.Select(node => new NodeTelemetrySnapshot(
-            RelayPeerKeys.ComputeFingerprint(node.NodePublicKey),
-            node.State,
-            "relay",
-            relayText,
-            node.LastRoundTripMs,
-            node.UptimeSeconds,
-            node.IsHandshakeEstablished,
-            0,
-            1,
-            NatMappingBehavior.Unknown.ToString(),
-            relayText,
-            string.Empty,
-            0)).ToList();
+        var peers = Nodes.Select(node =>
+        {
+            var direct = ActiveDirectEndpoint(node);
+            var status = node.UdpPath.Status;
+            return new NodeTelemetrySnapshot(
+                RelayPeerKeys.ComputeFingerprint(node.NodePublicKey),
+                node.State,
+                direct is null ? "relay" : "p2p",
+                direct?.ToString() ?? relayText,
+                node.LastRoundTripMs,
+                node.UptimeSeconds,
+                node.IsHandshakeEstablished,
+                node.UdpPath.Candidates.Count,
+                1,
+                NatMappingBehavior.Unknown.ToString(),
+                relayText,
+                status.ActiveEndpoint?.ToString() ?? string.Empty,
+                status.LastRttMs);
+        }).ToList();
+        var local = udp?.Local ?? LocalTraversalSnapshot.Empty;
         return new NetworkTelemetrySnapshot(
             RelayPeerKeys.ComputeFingerprint(LocalPublicKey),
-            localUdpPort,
+            udp?.LocalPort ?? localUdpPort,
             current.IsConnected,
             relayText,
             current.FramesSent,
             current.FramesReceived,
             current.SendTimeouts,
             current.ConsecutiveConnectFailures,
-            NatMappingBehavior.Unknown.ToString(),
-            new List<string>(),
-            ConnectivityCapabilitiesSnapshot.Empty,
+            local.NatMappingBehavior.ToString(),
+            local.Endpoints.Select(e => e.ToString()).ToList(),
+            new ConnectivityCapabilitiesSnapshot(udp is null ? "disabled" : "enabled", "disabled", "disabled", "disabled"),
             peers.Count,
             peers);
     }
 
-    internal Task<bool> SendNodeMessageAsync(Node node, byte[] message, CancellationToken cancellationToken) =>
-        RelayConnection.SendAsync(node.NodePublicKey, message, cancellationToken);
+    internal async Task<bool> SendNodeMessageAsync(Node node, byte[] message, CancellationToken cancellationToken)
+    {
+        if (ActiveDirectEndpoint(node) is { } endpoint)
+        {
+            try
+            {
+                await udp!.SendNodeMessageAsync(endpoint, message, cancellationToken).ConfigureAwait(false);
+                return true;
+            }
+            catch (System.Net.Sockets.SocketException ex)
+            {
+                NetworkTrace.Debug($"Direct send to {endpoint} failed ({ex.SocketErrorCode}); using the relay.");
+            }
+        }
+
+        return await RelayConnection.SendAsync(node.NodePublicKey, message, cancellationToken).ConfigureAwait(false);
+    }
+
+    /// <summary>The peer's working direct endpoint, unless the filter now rejects it.</summary>
+    internal IPEndPoint? ActiveDirectEndpoint(Node node) =>
+        udp is not null && node.UdpPath.ActiveEndpoint is { } endpoint && AllowsPeerUdpEndpoint(endpoint) ? endpoint : null;
+
+    internal bool AllowsPeerUdpEndpoint(IPEndPoint endpoint) => Volatile.Read(ref peerUdpEndpointFilter)?.Invoke(endpoint) ?? true;
+
+    internal Node? FindNode(byte[] keyHash) => nodesByKeyHash.GetValueOrDefault(Convert.ToHexString(keyHash));
+
+    internal void OnProbeNow(Node node, ProbeNowPayload probe) => udp?.OnProbeNow(node, probe);
 
     internal void RaiseAppPayload(Node node, byte[] payload) => AppPayloadReceived?.Invoke(node, payload);
 
@@ -205,12 +251,21 @@ public sealed class NodeManager : IAsyncDisposable
     {
         try
         {
-            while (!lifetime.IsCancellationRequested)
+            for (var tick = 1; !lifetime.IsCancellationRequested; tick++)
             {
                 await Task.Delay(TickInterval, lifetime.Token).ConfigureAwait(false);
+                if (udp is not null && tick % 30 == 0)
+                {
+                    _ = udp.DiscoverAsync(PrimaryRelayEndpoint, relayStunPort);
+                }
+
                 foreach (var node in Nodes)
                 {
                     node.RetryHandshake();
+                    if (udp is not null && node.IsHandshakeEstablished)
+                    {
+                        udp.Tick(node, traversalOptions.Ice);
+                    }
                 }
             }
         }
@@ -239,6 +294,7 @@ public sealed class NodeManager : IAsyncDisposable
         }
 
         lifetime.Cancel();
+        udp?.Dispose();
         await RelayConnection.DisposeAsync().ConfigureAwait(false);
     }
 }
