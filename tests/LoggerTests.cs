@@ -14,9 +14,20 @@ public class LoggerTests
         Logger.Instance.SetBaseDirectoryOverride(root);
         Logger.Instance.Start("logs");
         Logger.Log("a record from the test", LogRecordType.Warning);
-        Logger.Stop();
 
-        var text = string.Concat(Directory.GetFiles(Path.Combine(root, "logs"), "*.log.csv", SearchOption.AllDirectories).Select(File.ReadAllText));
+        // The worker writes and flushes the file in the background.
+        var text = "";
+        for (var i = 0; i < 50 && !text.Contains("a record from the test"); i++)
+        {
+            Thread.Sleep(100);
+            text = string.Concat(Directory.GetFiles(root, "*.log.csv", SearchOption.AllDirectories).Select(f =>
+            {
+                using var reader = new StreamReader(new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+                return reader.ReadToEnd();
+            }));
+        }
+
+        Logger.Stop();
         Assert.Contains("a record from the test", text);
     }
 }
