@@ -999,7 +999,7 @@ internal sealed class NetworkDataPlaneManager : INetworkDataPlaneAccess
     {
       try
       {
-        await context.Device.DeleteAdapterAsync();
+        await context.Device.DeleteAdapterAsync(CancellationToken.None);
       }
       catch (Exception ex)
       {

@@ -31,14 +31,14 @@ internal static class MjLoggingBootstrapper
                 Logger.Instance.Start(DaemonLogSubfolder);
                 Logger.Log(
                     $"Melmera logger initialized: folder={Path.Combine(PlatformPaths.DataRoot, DaemonLogSubfolder)} console=true file=true",
-                    LogRecordType.InformationSuccess);
+                    LogRecordType.Info);
             }
             else
             {
                 Logger.Instance.Start(DaemonLogSubfolder);
                 Logger.Log(
                     "Melmera logger initialized: console=true file=false (systemd/journald)",
-                    LogRecordType.InformationSuccess);
+                    LogRecordType.Info);
             }
 
             ApplyDebugLogsEnabled(enableDebugLogs, writeAuditLog: false);
@@ -69,7 +69,7 @@ internal static class MjLoggingBootstrapper
 
             Volatile.Write(ref debugLogsEnabled, 0);
             NetworkTrace.Configure((Action<NetworkTraceLevel, string>?)null, NetworkTraceLevel.Warning);
-            Logger.Log("Stopping RALRAREX logger.", LogRecordType.InformationSuccess);
+            Logger.Log("Stopping RALRAREX logger.", LogRecordType.Info);
             Logger.Stop();
             initialized = false;
         }
@@ -83,11 +83,11 @@ internal static class MjLoggingBootstrapper
         NetworkTrace.Configure(networkSink, enabled ? NetworkTraceLevel.Trace : NetworkTraceLevel.Warning);
 
         Action<DeviceTraceLevel, string> deviceSink = LogDeviceTrace;
-        DeviceTrace.Configure(deviceSink, enabled ? DeviceTraceLevel.Trace : DeviceTraceLevel.Information);
+        DeviceTrace.Configure(deviceSink, enabled ? DeviceTraceLevel.Trace : DeviceTraceLevel.Info);
 
         if (writeAuditLog)
         {
-            Logger.Log($"Debug logs {(enabled ? "enabled" : "disabled")}.", LogRecordType.InformationSuccess);
+            Logger.Log($"Debug logs {(enabled ? "enabled" : "disabled")}.", LogRecordType.Info);
         }
     }
 
@@ -95,12 +95,12 @@ internal static class MjLoggingBootstrapper
     {
         var recordType = level switch
         {
-            NetworkTraceLevel.Trace => LogRecordType.Debug,
-            NetworkTraceLevel.Debug => LogRecordType.Debug,
-            NetworkTraceLevel.Information => LogRecordType.InformationSuccess,
+            NetworkTraceLevel.Trace => LogRecordType.Trace,
+            NetworkTraceLevel.Debug => LogRecordType.Trace,
+            NetworkTraceLevel.Info => LogRecordType.Info,
             NetworkTraceLevel.Warning => LogRecordType.Warning,
-            NetworkTraceLevel.Error => LogRecordType.ErrorException,
-            _ => LogRecordType.Debug
+            NetworkTraceLevel.Error => LogRecordType.Error,
+            _ => LogRecordType.Trace
         };
         Logger.Log($"[RALRAREX.Networking] {message}", recordType);
     }
@@ -109,12 +109,12 @@ internal static class MjLoggingBootstrapper
     {
         var recordType = level switch
         {
-            DeviceTraceLevel.Trace => LogRecordType.Debug,
-            DeviceTraceLevel.Debug => LogRecordType.Debug,
-            DeviceTraceLevel.Information => LogRecordType.InformationSuccess,
+            DeviceTraceLevel.Trace => LogRecordType.Trace,
+            DeviceTraceLevel.Debug => LogRecordType.Trace,
+            DeviceTraceLevel.Info => LogRecordType.Info,
             DeviceTraceLevel.Warning => LogRecordType.Warning,
-            DeviceTraceLevel.Error => LogRecordType.ErrorException,
-            _ => LogRecordType.Debug
+            DeviceTraceLevel.Error => LogRecordType.Error,
+            _ => LogRecordType.Trace
         };
         Logger.Log($"[Melmera.Device] {message}", recordType);
     }
