@@ -44,18 +44,23 @@ internal static class Program
 
         builder.Services.AddSingleton(services => new DaemonRuntimeState(
             Path.Combine(StateDirectory(services.GetRequiredService<IOptions<TapClientOptions>>().Value), "runtime-state.json")));
+        builder.Services.AddSingleton(services => NodeSecretStore.LoadOrCreate(
+            services.GetRequiredService<IOptions<TapClientOptions>>().Value.Secrets.NodeSecretPath,
+            services.GetRequiredService<ILoggerFactory>().CreateLogger("melmerad")));
         builder.Services.AddSingleton<RelayEndpointResolver>();
         builder.Services.AddSingleton<NetworkDataPlaneManager>();
+        builder.Services.AddSingleton<ControlPlaneSession>();
+        builder.Services.AddSingleton<PeerRoutingService>();
+        builder.Services.AddSingleton<MembershipSynchronizationService>();
+        builder.Services.AddSingleton(services => new Lazy<MembershipSynchronizationService>(services.GetRequiredService<MembershipSynchronizationService>));
+        builder.Services.AddHostedService(services => services.GetRequiredService<MembershipSynchronizationService>());
         builder.Services.AddSingleton<TapClientController>();
         builder.Services.AddSingleton<ITapClientControlApi>(services => services.GetRequiredService<TapClientController>());
         builder.Services.AddSingleton<DaemonControlRequestProcessor>();
         builder.Services.AddHostedService<DaemonControlListener>();
 
         var host = builder.Build();
-        var options = host.Services.GetRequiredService<IOptions<TapClientOptions>>().Value;
-        var logger = host.Services.GetRequiredService<ILoggerFactory>().CreateLogger("melmerad");
-        var secrets = NodeSecretStore.LoadOrCreate(options.Secrets.NodeSecretPath, logger);
-        host.Services.GetRequiredService<NetworkDataPlaneManager>().Initialize(secrets);
+        host.Services.GetRequiredService<NetworkDataPlaneManager>().Initialize(host.Services.GetRequiredService<NodeSecretMaterial>());
         return host;
     }
 

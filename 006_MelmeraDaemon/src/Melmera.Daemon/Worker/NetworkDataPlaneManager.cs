@@ -1063,9 +1063,9 @@ internal sealed class NetworkDataPlaneManager : INetworkDataPlaneAccess
 
   public string DefaultAdapterName => BuildAdapterName(string.Empty, string.Empty);
 
-  private static string BuildAdapterName(string networkName, string networkId)
+  private string BuildAdapterName(string networkName, string networkId)
   {
-    return "Melmera";
+    return this.adapterOptions.AdapterName;
   }
 
   private void LogAdapterMtuSnapshot(string networkId, string adapterName)

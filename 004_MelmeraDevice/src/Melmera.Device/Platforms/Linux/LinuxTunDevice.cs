@@ -495,7 +495,7 @@ internal sealed partial class LinuxTunDevice : ITunDevice, IDisposable
 
                     // EBADF is the normal path when Stop() closed the fd;
                     // EINTR ends the loop the same way.
-                    if (errno != LibcInterop.EBADF && errno != LibcInterop.EINTR)
+                    if (errno != LibcInterop.EBADF && errno != LibcInterop.EINTR && !cancellationToken.IsCancellationRequested)
                     {
                         DeviceTrace.Warning(
                             $"LinuxTunDevice: receive loop fd={fd} name='{adapterName}' read error — " +
