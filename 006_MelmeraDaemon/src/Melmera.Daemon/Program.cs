@@ -50,6 +50,7 @@ internal static class Program
         builder.Services.AddSingleton<RelayEndpointResolver>();
         builder.Services.AddSingleton<NetworkDataPlaneManager>();
         builder.Services.AddSingleton<ControlPlaneSession>();
+        builder.Services.AddSingleton<global::Daemon.Runtime.FlowLogAccumulator>();
         builder.Services.AddSingleton<PeerRoutingService>();
         builder.Services.AddSingleton<MembershipSynchronizationService>();
         builder.Services.AddSingleton(services => new Lazy<MembershipSynchronizationService>(services.GetRequiredService<MembershipSynchronizationService>));

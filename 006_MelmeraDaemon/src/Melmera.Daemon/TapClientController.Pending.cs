@@ -2,10 +2,6 @@ namespace Melmera.Daemon;
 
 internal sealed partial class TapClientController
 {
-    public Task<DaemonCommandResult> GetAclsAsync(CancellationToken cancellationToken) => Unavailable("get_acls");
-
-    public Task<DaemonCommandResult> PingAsync(string target, int timeoutMilliseconds, CancellationToken cancellationToken) => Unavailable("ping");
-
     public Task<DaemonCommandResult> ShadowListSessionsAsync(string target, CancellationToken cancellationToken) => Unavailable("shadow_list_sessions");
 
     public Task<DaemonCommandResult> ShadowStartAsync(string target, uint targetSessionId, bool wantControl, string captureAlgorithm, string? callerSid, CancellationToken cancellationToken) => Unavailable("shadow_start");

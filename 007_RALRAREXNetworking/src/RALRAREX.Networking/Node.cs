@@ -57,6 +57,9 @@ public sealed class Node
         }
     }
 
+    /// <summary>"p2p" while a direct UDP path carries the peer's traffic, else "relay".</summary>
+    public string Transport => manager.ActiveDirectEndpoint(this) is null ? "relay" : "p2p";
+
     /// <summary>Round trip of the last answered ping; 0 before the first.</summary>
     public double LastRoundTripMs { get; private set; }
 

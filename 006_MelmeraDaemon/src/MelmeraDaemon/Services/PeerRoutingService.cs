@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
+using Daemon.Runtime;
 using Melmera.Daemon;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
@@ -17,6 +18,7 @@ internal sealed class PeerRoutingService
     private readonly NetworkDataPlaneManager dataPlane;
     private readonly Lazy<MembershipSynchronizationService> membership;
     private readonly ControlPlaneOptions options;
+    private readonly FlowLogAccumulator flows;
     private readonly ILogger<PeerRoutingService> logger;
     private readonly ConcurrentDictionary<(string NetworkId, string Ip), PeerRoute> routes = new();
 
@@ -24,9 +26,11 @@ internal sealed class PeerRoutingService
         NetworkDataPlaneManager dataPlane,
         Lazy<MembershipSynchronizationService> membership,
         IOptions<TapClientOptions> options,
+        FlowLogAccumulator flows,
         ILogger<PeerRoutingService> logger)
     {
         this.dataPlane = dataPlane;
+        this.flows = flows;
         this.membership = membership;
         this.options = options.Value.ControlPlane;
         this.logger = logger;
@@ -46,10 +50,21 @@ internal sealed class PeerRoutingService
 
         var destination = new System.Net.IPAddress(packet.Span.Slice(16, 4)).ToString();
         var node = await EnsurePeerNodeByIpAsync(networkId, destination, cancellationToken);
-        if (node is not null)
+        if (node is not null && await node.SendPacketAsync(packet, cancellationToken))
         {
-            await node.SendPacketAsync(packet, cancellationToken);
+            var (protocol, sourcePort, destinationPort) = Ports(packet.Span);
+            flows.RecordOutbound(networkId, assignedIp, destination, protocol, sourcePort, destinationPort, packet.Length, node.Transport);
         }
+    }
+
+    /// <summary>The IP protocol and, for TCP and UDP, the source and destination ports of an IPv4 packet.</summary>
+    private static (byte Protocol, ushort SourcePort, ushort DestinationPort) Ports(ReadOnlySpan<byte> packet)
+    {
+        var protocol = packet[9];
+        var headerLength = (packet[0] & 0x0F) * 4;
+        return protocol is 6 or 17 && packet.Length >= headerLength + 4
+            ? (protocol, BinaryPrimitives.ReadUInt16BigEndian(packet[headerLength..]), BinaryPrimitives.ReadUInt16BigEndian(packet[(headerLength + 2)..]))
+            : (protocol, (ushort)0, (ushort)0);
     }
 
     /// <summary>The peer with <paramref name="targetIp"/> in the network, as a <see cref="Node"/> of the shared node manager.</summary>
@@ -86,6 +101,13 @@ internal sealed class PeerRoutingService
         if (!dataPlane.TryQueueInboundPacket(BinaryPrimitives.ReadUInt32BigEndian(packet.AsSpan(16, 4)), packet))
         {
             logger.LogDebug("Packet from a peer dropped: no adapter owns its destination.");
+            return;
+        }
+
+        if (flows.Enabled && membership.Value.Current is { } map)
+        {
+            var (protocol, sourcePort, destinationPort) = Ports(packet);
+            flows.RecordInbound(map.NetworkId, new System.Net.IPAddress(packet.AsSpan(16, 4)).ToString(), new System.Net.IPAddress(packet.AsSpan(12, 4)).ToString(), protocol, destinationPort, sourcePort, packet.Length, node.Transport);
         }
     }
 }
