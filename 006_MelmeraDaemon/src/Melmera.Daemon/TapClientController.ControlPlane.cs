@@ -60,6 +60,15 @@ internal sealed partial class TapClientController
             status.NetworkId = map.NetworkId;
             status.AssignedIp = map.Self.AssignedIp;
         }
+
+        // Each peer's link as the node manager sees it.
+        var peers = dataPlane.GetNetworkTelemetrySnapshot()?.Peers ?? [];
+        foreach (var device in status.ConnectableDevices)
+        {
+            var key = map.Peers.GetValueOrDefault(device.ClientId)?.NodePublicKey;
+            var link = key is null || key.IsEmpty ? null : peers.FirstOrDefault(p => p.PeerFingerprint == RelayPeerKeys.ComputeFingerprint(key.Span));
+            device.ConnectionStatus = link is null ? null : new NodeConnectionStatusSnapshot(link.State, link.TransportEndpoint, link.RoundTripTimeMs);
+        }
     }
 
     private void CompleteTelemetry(DaemonTelemetrySnapshot telemetry)

@@ -1,8 +1,8 @@
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
-using TorneZa.Service;
-using TorneZa.Service.Updates;
+using Melmera.Cli;
+using Melmera.Daemon;
 
 internal sealed class DaemonStoppedException : Exception
 {

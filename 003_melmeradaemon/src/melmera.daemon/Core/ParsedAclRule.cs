@@ -1,3 +1,5 @@
+using Melmera.Cli;
+
 namespace Melmera.Daemon;
 
 internal sealed record ParsedAclRule(
