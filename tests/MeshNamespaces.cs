@@ -100,7 +100,8 @@ internal sealed class MeshNamespaces : IAsyncDisposable
             [
                 "--ipc-port", "47600", "--node-secret-path", Path.Combine(folder, Member(i), "node.secret"),
                 "--server-url", $"http://{HubAddress}:5080", "--relay-default-host", HubAddress, "--relay-default-port", "7443",
-                "--relay-udp-echo-port", "3478", "--computer-name", $"member{i}", "--keepalive-interval-seconds", "2", .. daemonArgs,
+                "--relay-udp-echo-port", "3478", "--computer-name", $"member{i}", "--keepalive-interval-seconds", "2",
+                "--dns-hosts-file-path", HostsFile(i), .. daemonArgs,
             ]);
         }
 
@@ -108,6 +109,22 @@ internal sealed class MeshNamespaces : IAsyncDisposable
         {
             await WaitForPortAsync(Member(i), 47600);
         }
+    }
+
+    public string HostsFile(int index) => Path.Combine(folder, Member(index), "hosts");
+
+    /// <summary>A namespace "beyond" member <paramref name="index"/>: reachable only through it, 10.204.0.1 (member) - 10.204.0.2.</summary>
+    public async Task<string> AddBeyondAsync(int index)
+    {
+        var beyond = prefix + "x";
+        await Ip("netns", "add", beyond);
+        await Ip("-n", beyond, "link", "set", "lo", "up");
+        await Ip("link", "add", $"{beyond}m", "netns", Member(index), "type", "veth", "peer", "name", $"{beyond}v", "netns", beyond);
+        await Ip("-n", Member(index), "addr", "add", "10.204.0.1/24", "dev", $"{beyond}m");
+        await Ip("-n", Member(index), "link", "set", $"{beyond}m", "up");
+        await Ip("-n", beyond, "addr", "add", "10.204.0.2/24", "dev", $"{beyond}v");
+        await Ip("-n", beyond, "link", "set", $"{beyond}v", "up");
+        return beyond;
     }
 
     /// <summary>One control-channel request to member <paramref name="index"/>'s daemon.</summary>
@@ -131,7 +148,31 @@ internal sealed class MeshNamespaces : IAsyncDisposable
     }
 
     /// <summary>A TCP socket created inside <paramref name="ns"/> and connected there.</summary>
-    public static Socket ConnectIn(string ns, IPEndPoint endpoint)
+    public static Socket ConnectIn(string ns, IPEndPoint endpoint) => InNamespace(ns, () =>
+    {
+        var socket = new Socket(endpoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+        try
+        {
+            socket.Connect(endpoint);
+            return socket;
+        }
+        catch
+        {
+            socket.Dispose();
+            throw;
+        }
+    });
+
+    /// <summary>A TCP listener created inside <paramref name="ns"/>.</summary>
+    public static Socket ListenIn(string ns, IPEndPoint endpoint) => InNamespace(ns, () =>
+    {
+        var socket = new Socket(endpoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+        socket.Bind(endpoint);
+        socket.Listen();
+        return socket;
+    });
+
+    private static Socket InNamespace(string ns, Func<Socket> create)
     {
         Socket? socket = null;
         Exception? failure = null;
@@ -145,12 +186,10 @@ internal sealed class MeshNamespaces : IAsyncDisposable
                     throw new IOException($"setns({ns}) failed: errno {Marshal.GetLastWin32Error()}");
                 }
 
-                socket = new Socket(endpoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
-                socket.Connect(endpoint);
+                socket = create();
             }
             catch (Exception ex)
             {
-                socket?.Dispose();
                 failure = ex;
             }
         });
@@ -225,7 +264,7 @@ internal sealed class MeshNamespaces : IAsyncDisposable
             }
         }
 
-        foreach (var ns in new[] { Hub }.Concat(Enumerable.Range(1, 9).Select(Member)))
+        foreach (var ns in new[] { Hub, prefix + "x" }.Concat(Enumerable.Range(1, 9).Select(Member)))
         {
             using var process = Process.Start(StartInfo("ip", ["netns", "del", ns]))!;
             await process.WaitForExitAsync();

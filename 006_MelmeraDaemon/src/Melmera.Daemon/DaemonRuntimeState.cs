@@ -18,6 +18,7 @@ internal sealed class DaemonRuntimeState
     private bool wantRunning = true;
     private bool advertiseExitPoint;
     private string selectedExitPointClientId = string.Empty;
+    private bool exitPointAllowLan;
 
     public DaemonRuntimeState()
         : this(DefaultRuntimeStatePath)
@@ -31,6 +32,7 @@ internal sealed class DaemonRuntimeState
         this.wantRunning = persisted.WantRunning;
         this.advertiseExitPoint = persisted.AdvertiseExitPoint;
         this.selectedExitPointClientId = persisted.SelectedExitPointClientId ?? string.Empty;
+        this.exitPointAllowLan = persisted.ExitPointAllowLan;
     }
 
     public bool WantRunning
@@ -123,7 +125,7 @@ internal sealed class DaemonRuntimeState
         }
     }
 
-    public bool ExitPointAllowLan => true;
+    public bool ExitPointAllowLan { get { lock (this.stateLock) { return this.exitPointAllowLan; } } }
 
     public bool SetAdvertiseExitPoint(bool value)
     {
@@ -142,17 +144,18 @@ internal sealed class DaemonRuntimeState
         return true;
     }
 
-    public bool SetSelectedExitPoint(string clientId)
+    public bool SetSelectedExitPoint(string clientId, bool allowLan = false)
     {
         var normalized = (clientId ?? string.Empty).Trim();
         lock (this.stateLock)
         {
-            if (string.Equals(this.selectedExitPointClientId, normalized, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(this.selectedExitPointClientId, normalized, StringComparison.OrdinalIgnoreCase) && this.exitPointAllowLan == allowLan)
             {
                 return false;
             }
 
             this.selectedExitPointClientId = normalized;
+            this.exitPointAllowLan = allowLan;
             this.statusUpdatedAt = DateTimeOffset.UtcNow;
         }
 
@@ -270,7 +273,7 @@ internal sealed class DaemonRuntimeState
                     WantRunning = this.wantRunning,
                     AdvertiseExitPoint = this.advertiseExitPoint,
                     SelectedExitPointClientId = this.selectedExitPointClientId,
-                    ExitPointAllowLan = true
+                    ExitPointAllowLan = this.exitPointAllowLan
                 };
             }
 

@@ -51,6 +51,8 @@ internal static class Program
         builder.Services.AddSingleton<NetworkDataPlaneManager>();
         builder.Services.AddSingleton<ControlPlaneSession>();
         builder.Services.AddSingleton<global::Daemon.Runtime.FlowLogAccumulator>();
+        builder.Services.AddSingleton<ExitPointService>();
+        builder.Services.AddSingleton(services => new Melmera.Device.DnsHostsFileInjector(services.GetRequiredService<IOptions<TapClientOptions>>().Value.Dns.HostsFilePath));
         builder.Services.AddSingleton<PeerRoutingService>();
         builder.Services.AddSingleton<MembershipSynchronizationService>();
         builder.Services.AddSingleton(services => new Lazy<MembershipSynchronizationService>(services.GetRequiredService<MembershipSynchronizationService>));

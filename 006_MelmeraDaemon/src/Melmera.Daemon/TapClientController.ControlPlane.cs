@@ -17,6 +17,7 @@ internal sealed partial class TapClientController
     private readonly ControlPlaneSession session;
     private readonly MembershipSynchronizationService membership;
     private readonly PeerRoutingService peerRouting;
+    private readonly ExitPointService exitPoints;
     private readonly TapClientOptions options;
 
     public TapClientController(
@@ -25,6 +26,7 @@ internal sealed partial class TapClientController
         ControlPlaneSession session,
         MembershipSynchronizationService membership,
         PeerRoutingService peerRouting,
+        ExitPointService exitPoints,
         IOptions<TapClientOptions> options,
         ILogger<TapClientController> logger)
     {
@@ -33,6 +35,7 @@ internal sealed partial class TapClientController
         this.session = session;
         this.membership = membership;
         this.peerRouting = peerRouting;
+        this.exitPoints = exitPoints;
         this.options = options.Value;
         this.logger = logger;
         if (session.Session is { } saved)
@@ -48,6 +51,7 @@ internal sealed partial class TapClientController
 
     private void CompleteStatus(DaemonStatusSnapshot status)
     {
+        exitPoints.FillStatus(status, membership.Current);
         if (membership.Current is not { } map)
         {
             return;
@@ -90,7 +94,11 @@ internal sealed partial class TapClientController
         }
     }
 
-    private Task BringDataPlaneUpAsync(CancellationToken cancellationToken) => membership.ReconcileAsync(cancellationToken);
+    private async Task BringDataPlaneUpAsync(CancellationToken cancellationToken)
+    {
+        await membership.ReconcileAsync(cancellationToken);
+        await exitPoints.ApplyAsync(membership.Current);
+    }
 
     public async Task<DaemonCommandResult> LoginWithAuthKeyAsync(string authKey, string? networkId, CancellationToken cancellationToken)
     {

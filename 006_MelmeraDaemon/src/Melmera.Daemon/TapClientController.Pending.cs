@@ -7,10 +7,4 @@ internal sealed partial class TapClientController
     public Task<DaemonCommandResult> ShadowStartAsync(string target, uint targetSessionId, bool wantControl, string captureAlgorithm, string? callerSid, CancellationToken cancellationToken) => Unavailable("shadow_start");
 
     public Task<DaemonCommandResult> ShadowStopAsync(ulong shadowSessionId, CancellationToken cancellationToken) => Unavailable("shadow_stop");
-
-    public Task<DaemonCommandResult> ExitPointAdvertiseAsync(bool enabled, CancellationToken cancellationToken) => Unavailable("exit_point_advertise");
-
-    public Task<DaemonCommandResult> ExitPointUseAsync(string target, CancellationToken cancellationToken) => Unavailable("exit_point_use");
-
-    public Task<DaemonCommandResult> ExitPointOffAsync(CancellationToken cancellationToken) => Unavailable("exit_point_off");
 }

@@ -73,6 +73,7 @@ internal sealed partial class TapClientController : ITapClientControlApi
     {
         state.SetWantRunning(false);
         logger.LogInformation("Stop requested: taking the data plane down.");
+        await exitPoints.ClearAsync();
         await dataPlane.StopAllAsync(deleteAdapters: true);
         return new DaemonCommandResult { Success = true, Message = "melmera is stopped.", Status = GetStatus() };
     }

@@ -19,6 +19,7 @@ internal sealed class PeerRoutingService
     private readonly Lazy<MembershipSynchronizationService> membership;
     private readonly ControlPlaneOptions options;
     private readonly FlowLogAccumulator flows;
+    private readonly ExitPointService exitPoints;
     private readonly ILogger<PeerRoutingService> logger;
     private readonly ConcurrentDictionary<(string NetworkId, string Ip), PeerRoute> routes = new();
 
@@ -27,10 +28,12 @@ internal sealed class PeerRoutingService
         Lazy<MembershipSynchronizationService> membership,
         IOptions<TapClientOptions> options,
         FlowLogAccumulator flows,
+        ExitPointService exitPoints,
         ILogger<PeerRoutingService> logger)
     {
         this.dataPlane = dataPlane;
         this.flows = flows;
+        this.exitPoints = exitPoints;
         this.membership = membership;
         this.options = options.Value.ControlPlane;
         this.logger = logger;
@@ -49,7 +52,9 @@ internal sealed class PeerRoutingService
         }
 
         var destination = new System.Net.IPAddress(packet.Span.Slice(16, 4)).ToString();
-        var node = await EnsurePeerNodeByIpAsync(networkId, destination, cancellationToken);
+        // A destination outside the mesh goes to the exit point in use, if any.
+        var node = await EnsurePeerNodeByIpAsync(networkId, destination, cancellationToken)
+            ?? (exitPoints.ActiveExit is { } exit ? await EnsurePeerNodeByIpAsync(networkId, exit.AssignedIp, cancellationToken) : null);
         if (node is not null && await node.SendPacketAsync(packet, cancellationToken))
         {
             var (protocol, sourcePort, destinationPort) = Ports(packet.Span);
@@ -98,7 +103,10 @@ internal sealed class PeerRoutingService
             return;
         }
 
-        if (!dataPlane.TryQueueInboundPacket(BinaryPrimitives.ReadUInt32BigEndian(packet.AsSpan(16, 4)), packet))
+        // As an exit point, packets for destinations outside the mesh enter the tunnel adapter to be forwarded.
+        var delivered = dataPlane.TryQueueInboundPacket(BinaryPrimitives.ReadUInt32BigEndian(packet.AsSpan(16, 4)), packet)
+            || (exitPoints.ForwardingActive && membership.Value.Current is { } current && dataPlane.TryQueueInboundPacketForNetwork(current.NetworkId, packet));
+        if (!delivered)
         {
             logger.LogDebug("Packet from a peer dropped: no adapter owns its destination.");
             return;
