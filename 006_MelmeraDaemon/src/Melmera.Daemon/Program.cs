@@ -57,6 +57,11 @@ internal static class Program
         builder.Services.AddSingleton<MembershipSynchronizationService>();
         builder.Services.AddSingleton(services => new Lazy<MembershipSynchronizationService>(services.GetRequiredService<MembershipSynchronizationService>));
         builder.Services.AddHostedService(services => services.GetRequiredService<MembershipSynchronizationService>());
+        builder.Services.AddSingleton<Shadowing.ShadowAuditSink>();
+        builder.Services.AddSingleton<Shadowing.IShadowSessionResolver, Shadowing.UnsupportedShadowSessionResolver>();
+        builder.Services.AddSingleton<Shadowing.IShadowHostLauncher, Shadowing.UnsupportedShadowHostLauncher>();
+        builder.Services.AddSingleton<Shadowing.ShadowRouter>();
+        builder.Services.AddHostedService(services => services.GetRequiredService<Shadowing.ShadowRouter>());
         builder.Services.AddSingleton<TapClientController>();
         builder.Services.AddSingleton<ITapClientControlApi>(services => services.GetRequiredService<TapClientController>());
         builder.Services.AddSingleton<DaemonControlRequestProcessor>();

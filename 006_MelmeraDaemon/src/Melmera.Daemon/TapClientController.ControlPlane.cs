@@ -18,6 +18,7 @@ internal sealed partial class TapClientController
     private readonly MembershipSynchronizationService membership;
     private readonly PeerRoutingService peerRouting;
     private readonly ExitPointService exitPoints;
+    private readonly Shadowing.ShadowRouter shadowRouter;
     private readonly TapClientOptions options;
 
     public TapClientController(
@@ -27,6 +28,7 @@ internal sealed partial class TapClientController
         MembershipSynchronizationService membership,
         PeerRoutingService peerRouting,
         ExitPointService exitPoints,
+        Shadowing.ShadowRouter shadowRouter,
         IOptions<TapClientOptions> options,
         ILogger<TapClientController> logger)
     {
@@ -36,6 +38,7 @@ internal sealed partial class TapClientController
         this.membership = membership;
         this.peerRouting = peerRouting;
         this.exitPoints = exitPoints;
+        this.shadowRouter = shadowRouter;
         this.options = options.Value;
         this.logger = logger;
         if (session.Session is { } saved)

@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Text.Json;
 
 using RALRAREX.Networking;
+using MelmeraDaemon;
 
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;

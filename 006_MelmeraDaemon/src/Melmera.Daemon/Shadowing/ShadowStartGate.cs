@@ -37,9 +37,9 @@ internal static class ShadowStartGate
             return ShadowStartDecision.Deny("session_not_allowed");
 
         return new ShadowStartDecision(
-            Permitted: true,
+            Allowed: true,
             DenyReason: string.Empty,
-            ControlAllowed: wantControl && acl.ControlAllowed,
+            ControlGranted: wantControl && acl.ControlAllowed,
             ConsentRequired: acl.ConsentRequired);
     }
 }

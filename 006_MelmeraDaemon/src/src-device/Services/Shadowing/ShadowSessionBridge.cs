@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.IO.Pipes;
 using System.Runtime.Versioning;
 using System.Text.Json;
+using Microsoft.Extensions.Logging;
 using RALRAREX.Networking;
 using Melmera.Shadowing;
 
@@ -231,7 +232,7 @@ internal sealed class ShadowSessionBridge : IAsyncDisposable
                 // View-only sessions never feed viewer input into the desktop.
                 if (!controlGranted)
                 {
-                    if (!ShadowMessageRouting.AllowedInViewOnly(message.Type)) continue;
+                    if (!ShadowViewOnlyPolicy.AllowedInViewOnly(message.Type)) continue;
                 }
 
                 if (hostPipe is { IsConnected: true })
@@ -289,7 +290,7 @@ internal sealed class ShadowSessionBridge : IAsyncDisposable
                 // 'break' (not 'continue') bounds the StartDenied→HostEnded
                 // double-terminal: after sending a denial there is nothing
                 // more to show from this host.
-                if (controlGranted || ShadowMessageRouting.HostMessageAllowedInViewOnly(message.Type))
+                if (controlGranted || ShadowViewOnlyPolicy.HostMessageAllowedInViewOnly(message.Type))
                 {
                     await SendToViewerAsync(message.Type, body);
                     if (message.Type == ShadowMessageType.StartDenied)
