@@ -3,6 +3,7 @@ using Xunit;
 
 namespace Melmera.Tests;
 
+[Collection("logger")]
 public class LoggerTests
 {
     [Fact]

@@ -47,6 +47,9 @@ public sealed class ControlPlaneServer : IAsyncDisposable
         return new ControlPlaneServer(app, state, listen, grpcPort, webPort);
     }
 
+    /// <summary>Completes when the host is asked to stop (SIGTERM, Ctrl+C).</summary>
+    public Task WaitForShutdownAsync() => app.WaitForShutdownAsync();
+
     public async ValueTask DisposeAsync()
     {
         await app.StopAsync();

@@ -20,8 +20,5 @@ for (var i = 0; i + 1 < args.Length; i += 2)
 
 await using var server = await ControlPlaneServer.StartAsync(listen, grpcPort, webPort, seed);
 Console.WriteLine($"control-plane stand-in: gRPC {server.GrpcUrl}, login links {server.WebUrl}");
-var stop = new TaskCompletionSource();
-Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.TrySetResult(); };
-AppDomain.CurrentDomain.ProcessExit += (_, _) => stop.TrySetResult();
-await stop.Task;
+await server.WaitForShutdownAsync();
 return 0;

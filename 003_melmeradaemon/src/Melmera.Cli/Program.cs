@@ -17,6 +17,7 @@ internal static class Program
           configure --debug-logs on|off
           exit-point advertise on|off | use TARGET [--allow-lan] | off
           shadow list TARGET | start TARGET SESSION [--control] [--capture ALGO] | stop ID
+          update [--check] [--force] [--version V] [--arch A]   (feed: $MELMERA_UPDATE_FEED)
         """;
 
     public static Task<int> Main(string[] args) => RunAsync(args, Console.Out, Console.Error);
@@ -139,6 +140,14 @@ internal sealed class Commands(DaemonClient daemon, TextWriter output)
                 return await ExitPointAsync(args);
             case "shadow":
                 return await ShadowAsync(args);
+            case "update":
+                var update = new UpdateOptions(Program.TakeFlag(args, "--check"), Program.TakeFlag(args, "--force"), Program.TakeOption(args, "--version"), Program.TakeOption(args, "--arch"));
+                if (args.Count > 0)
+                {
+                    throw new ArgumentException($"unexpected argument '{args[0]}'");
+                }
+
+                return await new UpdateCommand(output).RunAsync(update);
             default:
                 throw new ArgumentException($"unknown command '{command}'");
         }

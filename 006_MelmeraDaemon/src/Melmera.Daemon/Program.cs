@@ -52,6 +52,7 @@ internal static class Program
         builder.Services.AddSingleton<ControlPlaneSession>();
         builder.Services.AddSingleton<global::Daemon.Runtime.FlowLogAccumulator>();
         builder.Services.AddSingleton<ExitPointService>();
+        builder.Services.AddSingleton<Platform.PlatformUpdater>();
         builder.Services.AddSingleton(services => new Melmera.Device.DnsHostsFileInjector(services.GetRequiredService<IOptions<TapClientOptions>>().Value.Dns.HostsFilePath));
         builder.Services.AddSingleton<PeerRoutingService>();
         builder.Services.AddSingleton<MembershipSynchronizationService>();

@@ -61,6 +61,7 @@ internal sealed partial class TapClientController
         }
 
         status.IsTagged = map.Self.Tags.Count > 0;
+        status.AutoUpdateEnabled = map.Policy.AutoUpdateEnabled;
         status.AclPolicyLoaded = map.InboundAclJson.Length > 0 || map.OutboundAclJson.Length > 0;
         if (status.NetworkId.Length == 0)
         {
