@@ -1,4 +1,3 @@
-using System.Text.RegularExpressions;
 using ControlPlane.Contracts.V1;
 using Grpc.Core;
 using Microsoft.Extensions.Logging;
@@ -117,7 +116,7 @@ internal sealed partial class TapClientController
             var response = await session.LoginWithAuthKeyAsync(authKey.Trim(), networkId, cancellationToken);
             if (!response.Success)
             {
-                return DaemonCommandResult.Failed(ToCode(response.ErrorCode), response.ErrorMessage);
+                return DaemonCommandResult.Failed(ControlPlaneSession.ToCode(response.ErrorCode), response.ErrorMessage);
             }
 
             state.SetUserEmail(response.UserEmail);
@@ -229,7 +228,7 @@ internal sealed partial class TapClientController
                     AssignedIp = network.AssignedIp,
                     IsConnected = network.IsConnected,
                     IsActive = network.IsActiveOnDevice,
-                    Status = ToCode(network.Status),
+                    Status = ControlPlaneSession.ToCode(network.Status),
                     LastSeenAtUtc = network.LastSeenAt?.ToDateTimeOffset(),
                     HasDeviceMembership = network.HasDeviceMembership,
                 }).ToList(),
@@ -292,7 +291,4 @@ internal sealed partial class TapClientController
                 $"Control plane: {ex.Status.Detail}");
         }
     }
-
-    /// <summary>An enum value as the control channel's code: LoginErrorCode.InvalidAuthKey → "invalid_auth_key".</summary>
-    private static string ToCode(Enum value) => Regex.Replace(value.ToString(), "(?<=[a-z0-9])([A-Z])", "_$1").ToLowerInvariant();
 }

@@ -77,7 +77,4 @@ internal sealed partial class TapClientController : ITapClientControlApi
         await dataPlane.StopAllAsync(deleteAdapters: true);
         return new DaemonCommandResult { Success = true, Message = "melmera is stopped.", Status = GetStatus() };
     }
-
-    private static Task<DaemonCommandResult> Unavailable(string what) =>
-        Task.FromResult(DaemonCommandResult.Failed("not_available", $"{what} is not available in this daemon."));
 }

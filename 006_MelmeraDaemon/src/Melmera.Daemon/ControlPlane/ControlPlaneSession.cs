@@ -86,7 +86,7 @@ internal sealed class ControlPlaneSession : IDisposable
             }, cancellationToken: cancellationToken).ResponseAsync);
             if (!complete.Success)
             {
-                throw new ControlPlaneRefusedException(complete.ErrorCode.ToString(), complete.ErrorMessage);
+                throw new ControlPlaneRefusedException(ToCode(complete.ErrorCode), complete.ErrorMessage);
             }
 
             Volatile.Write(ref clientId, complete.ClientId);
@@ -201,6 +201,9 @@ internal sealed class ControlPlaneSession : IDisposable
 
     public Task<ReportShadowAuditResponse> ReportShadowAuditAsync(ReportShadowAuditRequest request, CancellationToken cancellationToken) =>
         CallAsync(c => c.ReportShadowAuditAsync(request, Authorized(), cancellationToken: cancellationToken).ResponseAsync);
+
+    /// <summary>An enum value as the control channel's code: LoginErrorCode.InvalidAuthKey → "invalid_auth_key".</summary>
+    public static string ToCode(Enum value) => System.Text.RegularExpressions.Regex.Replace(value.ToString(), "(?<=[a-z0-9])([A-Z])", "_$1").ToLowerInvariant();
 
     private Metadata Authorized() => new() { { AuthorizationHeader, "Bearer " + (Session?.SessionToken ?? string.Empty) } };
 
