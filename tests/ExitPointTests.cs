@@ -68,6 +68,10 @@ public class ExitPointTests
         Assert.DoesNotContain("0.0.0.0/1", (await MeshNamespaces.ExecAsync(mesh.Member(1), "ip", "route")).Output);
         Assert.Throws<SocketException>(() => MeshNamespaces.ConnectIn(mesh.Member(1), new IPEndPoint(IPAddress.Parse("10.204.0.2"), 8080)).Dispose());
 
+        Assert.True((await mesh.SendAsync(1, new { command = "stop" })).GetProperty("success").GetBoolean());
+        Assert.DoesNotContain("member2", File.ReadAllText(mesh.HostsFile(1)));
+        Assert.True((await mesh.SendAsync(1, new { command = "start" })).GetProperty("success").GetBoolean());
+        Assert.Contains("member2", File.ReadAllText(mesh.HostsFile(1)));
         Assert.True((await mesh.SendAsync(1, new { command = "logout" })).GetProperty("success").GetBoolean());
         Assert.DoesNotContain("member2", File.ReadAllText(mesh.HostsFile(1)));
     }

@@ -101,6 +101,7 @@ internal sealed partial class TapClientController
     {
         await membership.ReconcileAsync(cancellationToken);
         await exitPoints.ApplyAsync(membership.Current);
+        membership.RefreshPeerNames();
     }
 
     public async Task<DaemonCommandResult> LoginWithAuthKeyAsync(string authKey, string? networkId, CancellationToken cancellationToken)

@@ -74,6 +74,7 @@ internal sealed partial class TapClientController : ITapClientControlApi
         state.SetWantRunning(false);
         logger.LogInformation("Stop requested: taking the data plane down.");
         await exitPoints.ClearAsync();
+        membership.RefreshPeerNames();
         await dataPlane.StopAllAsync(deleteAdapters: true);
         return new DaemonCommandResult { Success = true, Message = "melmera is stopped.", Status = GetStatus() };
     }

@@ -99,7 +99,7 @@ internal sealed class ControlPlaneSession : IDisposable
     }
 
     /// <summary>LoginInit and the signed challenge every login starts with.</summary>
-    public async Task<(string ChallengeId, ByteString Signature)> BeginLoginAsync(CancellationToken cancellationToken)
+    private async Task<(string ChallengeId, ByteString Signature)> BeginLoginAsync(CancellationToken cancellationToken)
     {
         await EnsureRegisteredAsync(cancellationToken);
         var init = await CallAsync(c => c.LoginInitAsync(new LoginInitRequest { ClientId = ClientId }, cancellationToken: cancellationToken).ResponseAsync);
