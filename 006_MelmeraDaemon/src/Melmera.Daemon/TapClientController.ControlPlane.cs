@@ -69,14 +69,22 @@ internal sealed partial class TapClientController
         }
 
         // Each peer's link as the node manager sees it.
-        var peers = dataPlane.GetNetworkTelemetrySnapshot()?.Peers ?? [];
-        foreach (var device in status.ConnectableDevices)
+        var links = (dataPlane.GetNetworkTelemetrySnapshot()?.Peers ?? []).GroupBy(p => p.PeerFingerprint).ToDictionary(g => g.Key, g => g.First());
+        foreach (var (fingerprint, peer) in PeersByFingerprint(map))
         {
-            var key = map.Peers.GetValueOrDefault(device.ClientId)?.NodePublicKey;
-            var link = key is null || key.IsEmpty ? null : peers.FirstOrDefault(p => p.PeerFingerprint == RelayPeerKeys.ComputeFingerprint(key.Span));
-            device.ConnectionStatus = link is null ? null : new NodeConnectionStatusSnapshot(link.State, link.TransportEndpoint, link.RoundTripTimeMs);
+            var device = status.ConnectableDevices.FirstOrDefault(d => d.ClientId == peer.ClientId);
+            if (device is not null && links.TryGetValue(fingerprint, out var link))
+            {
+                device.ConnectionStatus = new NodeConnectionStatusSnapshot(link.State, link.TransportEndpoint, link.RoundTripTimeMs);
+            }
         }
     }
+
+    /// <summary>The map's peers keyed by the fingerprint the node manager reports them under.</summary>
+    private static Dictionary<string, NodeMapPeer> PeersByFingerprint(NodeMapState map) =>
+        map.Peers.Values.Where(p => !p.NodePublicKey.IsEmpty)
+            .GroupBy(p => RelayPeerKeys.ComputeFingerprint(p.NodePublicKey.Span))
+            .ToDictionary(g => g.Key, g => g.First());
 
     private void CompleteTelemetry(DaemonTelemetrySnapshot telemetry)
     {
@@ -89,11 +97,12 @@ internal sealed partial class TapClientController
         telemetry.NetworkName = map.NetworkName;
         telemetry.DnsShort = state.NameInNetwork.ToLowerInvariant();
         telemetry.DnsFqdn = string.IsNullOrWhiteSpace(options.Dns.DomainSuffix) ? telemetry.DnsShort : $"{telemetry.DnsShort}.{options.Dns.DomainSuffix}";
+        var known = PeersByFingerprint(map);
         foreach (var peer in telemetry.Peers)
         {
-            var known = map.Peers.Values.FirstOrDefault(p => !p.NodePublicKey.IsEmpty && RelayPeerKeys.ComputeFingerprint(p.NodePublicKey.Span) == peer.Fingerprint);
-            peer.PeerName = known?.ComputerName ?? string.Empty;
-            peer.OverlayIp = known?.AssignedIp ?? string.Empty;
+            var match = known.GetValueOrDefault(peer.Fingerprint);
+            peer.PeerName = match?.ComputerName ?? string.Empty;
+            peer.OverlayIp = match?.AssignedIp ?? string.Empty;
         }
     }
 
