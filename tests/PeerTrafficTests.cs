@@ -47,6 +47,18 @@ public class PeerTrafficTests
         }
 
         Assert.Contains("flow records", mesh.ControlPlaneLog);
+
+        // A member that stops and starts is reached again within seconds: first by the other side, then by itself.
+        foreach (var (restarted, other) in new[] { (1, 2), (2, 1) })
+        {
+            Assert.True((await mesh.SendAsync(restarted, new { command = "stop" })).GetProperty("success").GetBoolean());
+            Assert.True((await mesh.SendAsync(restarted, new { command = "start" })).GetProperty("success").GetBoolean());
+            foreach (var (from, to) in new[] { (other, restarted), (restarted, other) })
+            {
+                var again = await mesh.SendAsync(from, new { command = "ping", target = $"member{to}", timeoutMilliseconds = 4000 });
+                Assert.True(again.GetProperty("success").GetBoolean(), again.ToString());
+            }
+        }
     }
 
     [Fact]

@@ -143,13 +143,28 @@ public sealed class Node
             : manager.SendNodeMessageAsync(this, message, cancellationToken);
     }
 
-    /// <summary>Resends the first handshake message while messages wait for it; called on the manager's timer.</summary>
+    /// <summary>Starts the handshake unless a session exists: the peer may still hold one with this node's previous run.</summary>
+    public void StartHandshake()
+    {
+        byte[]? handshake;
+        lock (sync)
+        {
+            handshake = session is null ? NextHandshakeLocked(force: false) : null;
+        }
+
+        if (handshake is not null)
+        {
+            _ = manager.SendNodeMessageAsync(this, handshake, CancellationToken.None);
+        }
+    }
+
+    /// <summary>Resends the first handshake message until it is answered or given up; called on the manager's timer.</summary>
     internal void RetryHandshake()
     {
         byte[]? handshake;
         lock (sync)
         {
-            if (queued.Count == 0 || session?.IsEstablished == true)
+            if (session is not { Role: NoiseRole.Initiator, IsEstablished: false })
             {
                 return;
             }
@@ -158,6 +173,8 @@ public sealed class Node
             {
                 NetworkTrace.Warning($"Handshake with {RelayPeerKeys.ComputeFingerprint(NodePublicKey)} gave up; {queued.Count} messages dropped.");
                 queued.Clear();
+                session.Dispose();
+                session = null; // the peer's own handshake is answered from now on
                 return;
             }
 
@@ -230,6 +247,12 @@ public sealed class Node
             if (session is { Role: NoiseRole.Initiator, IsEstablished: false } && manager.LocalKeyHash.AsSpan().SequenceCompareTo(KeyHash) < 0)
             {
                 return;
+            }
+
+            // A new handshake over an established session: the peer restarted, and its old direct path went with it.
+            if (session is { IsEstablished: true })
+            {
+                UdpPath.ActiveEndpoint = null;
             }
 
             if (session is not { Role: NoiseRole.Responder })
