@@ -53,8 +53,10 @@ public class ExitPointTests
         var status = use.GetProperty("status");
         Assert.True(status.GetProperty("exitPointRoutesActive").GetBoolean());
         Assert.Equal("member2", status.GetProperty("exitPointName").GetString());
+        Assert.True(status.GetProperty("exitPointAllowLan").GetBoolean());
         var routes = (await MeshNamespaces.ExecAsync(mesh.Member(1), "ip", "route")).Output;
         Assert.Contains("0.0.0.0/1 dev", routes);
+        Assert.DoesNotContain("10.0.0.0/8", routes); // the LAN stays outside the tunnel
         Assert.Contains($"{MeshNamespaces.HubAddress} via", routes); // the relay and control plane stay on the uplink
 
         // member1 reaches an address only member2 can reach, and arrives from member2's address.

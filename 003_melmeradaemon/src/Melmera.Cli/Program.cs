@@ -411,7 +411,7 @@ internal sealed class Commands(DaemonClient daemon, TextWriter output)
             case "use":
                 var allowLan = Program.TakeFlag(args, "--allow-lan");
                 var options = new ExitPointUseOptions(Single(args, "exit-point use TARGET [--allow-lan]"), allowLan);
-                return Print(await daemon.SendAsync(new DaemonControlRequest { Command = "exit_point_use", Target = options.Target, AllowLan = options.AllowLanFlagSeen }), r => output.WriteLine(r.Message ?? "done"));
+                return Print(await daemon.SendAsync(new DaemonControlRequest { Command = "exit_point_use", Target = options.Target }), r => output.WriteLine(r.Message ?? "done"));
             case "off":
                 return Print(await SendAsync(new DaemonControlRequest { Command = "exit_point_off" }, args), r => output.WriteLine(r.Message ?? "done"));
             default:

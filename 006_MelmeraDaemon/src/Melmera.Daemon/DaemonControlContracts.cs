@@ -35,10 +35,6 @@ internal sealed class DaemonControlRequest
     [JsonPropertyName("shadowSessionId")]
     public ulong? ShadowSessionId { get; set; }
 
-    /// <summary>exit_point_use: keep the local network reachable outside the exit point.</summary>
-    [JsonPropertyName("allowLan")]
-    public bool? AllowLan { get; set; }
-
     /// <summary>Set by the server from the connection, never read from the wire.</summary>
     [JsonIgnore]
     public string? CallerSid { get; set; }

@@ -419,7 +419,7 @@ internal sealed class DaemonControlRequestProcessor
                 cancellationToken,
                 timeoutCts.Token);
 
-            return CreateResponse(await controlApi.ExitPointUseAsync(request.Target ?? string.Empty, request.AllowLan ?? false, linkedCts.Token));
+            return CreateResponse(await controlApi.ExitPointUseAsync(request.Target ?? string.Empty, linkedCts.Token));
         }
 
         if (string.Equals(request.Command, "exit_point_off", StringComparison.OrdinalIgnoreCase))

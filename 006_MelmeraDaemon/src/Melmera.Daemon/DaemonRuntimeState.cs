@@ -18,7 +18,6 @@ internal sealed class DaemonRuntimeState
     private bool wantRunning = true;
     private bool advertiseExitPoint;
     private string selectedExitPointClientId = string.Empty;
-    private bool exitPointAllowLan;
 
     public DaemonRuntimeState()
         : this(DefaultRuntimeStatePath)
@@ -32,7 +31,6 @@ internal sealed class DaemonRuntimeState
         this.wantRunning = persisted.WantRunning;
         this.advertiseExitPoint = persisted.AdvertiseExitPoint;
         this.selectedExitPointClientId = persisted.SelectedExitPointClientId ?? string.Empty;
-        this.exitPointAllowLan = persisted.ExitPointAllowLan;
     }
 
     public bool WantRunning
@@ -125,7 +123,7 @@ internal sealed class DaemonRuntimeState
         }
     }
 
-    public bool ExitPointAllowLan { get { lock (this.stateLock) { return this.exitPointAllowLan; } } }
+    public bool ExitPointAllowLan => true;
 
     public bool SetAdvertiseExitPoint(bool value)
     {
@@ -144,18 +142,17 @@ internal sealed class DaemonRuntimeState
         return true;
     }
 
-    public bool SetSelectedExitPoint(string clientId, bool allowLan = false)
+    public bool SetSelectedExitPoint(string clientId)
     {
         var normalized = (clientId ?? string.Empty).Trim();
         lock (this.stateLock)
         {
-            if (string.Equals(this.selectedExitPointClientId, normalized, StringComparison.OrdinalIgnoreCase) && this.exitPointAllowLan == allowLan)
+            if (string.Equals(this.selectedExitPointClientId, normalized, StringComparison.OrdinalIgnoreCase))
             {
                 return false;
             }
 
             this.selectedExitPointClientId = normalized;
-            this.exitPointAllowLan = allowLan;
             this.statusUpdatedAt = DateTimeOffset.UtcNow;
         }
 
@@ -273,7 +270,7 @@ internal sealed class DaemonRuntimeState
                     WantRunning = this.wantRunning,
                     AdvertiseExitPoint = this.advertiseExitPoint,
                     SelectedExitPointClientId = this.selectedExitPointClientId,
-                    ExitPointAllowLan = this.exitPointAllowLan
+                    ExitPointAllowLan = true
                 };
             }
 

@@ -35,7 +35,7 @@ internal interface ITapClientControlApi
 
     Task<DaemonCommandResult> ExitPointAdvertiseAsync(bool enabled, CancellationToken cancellationToken);
 
-    Task<DaemonCommandResult> ExitPointUseAsync(string target, bool allowLan, CancellationToken cancellationToken);
+    Task<DaemonCommandResult> ExitPointUseAsync(string target, CancellationToken cancellationToken);
 
     Task<DaemonCommandResult> ExitPointOffAsync(CancellationToken cancellationToken);
 }

@@ -17,7 +17,7 @@ internal sealed partial class TapClientController
     }
 
     /// <summary>Routes internet-bound traffic through the named exit point, which the node map must list as approved.</summary>
-    public async Task<DaemonCommandResult> ExitPointUseAsync(string target, bool allowLan, CancellationToken cancellationToken)
+    public async Task<DaemonCommandResult> ExitPointUseAsync(string target, CancellationToken cancellationToken)
     {
         var peer = membership.Current is { } map ? FindPeer(map, target) : null;
         if (peer is null)
@@ -30,7 +30,7 @@ internal sealed partial class TapClientController
             return DaemonCommandResult.Failed("not_exit_point", $"{peer.ComputerName} is not an approved exit point.");
         }
 
-        state.SetSelectedExitPoint(peer.ClientId, allowLan);
+        state.SetSelectedExitPoint(peer.ClientId);
         await exitPoints.ApplyAsync(membership.Current);
         var status = GetStatus();
         return status.ExitPointRoutesActive

@@ -34,10 +34,6 @@ internal sealed class DaemonControlRequest
 
     [JsonPropertyName("shadowSessionId")]
     public ulong? ShadowSessionId { get; set; }
-
-    /// <summary>exit_point_use: keep the local network reachable outside the exit point.</summary>
-    [JsonPropertyName("allowLan")]
-    public bool? AllowLan { get; set; }
 }
 
 /// <summary>The daemon's answer; the member matching the command is filled.</summary>
