@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using Xunit;
 
 namespace Melmera.Tests;
@@ -24,6 +25,14 @@ public class ExitPointTests
         }
 
         Assert.Fail($"timed out waiting for {what}");
+    }
+
+    /// <summary>Connects from <paramref name="member"/> to <paramref name="listener"/>; the address the connection arrives from.</summary>
+    private static async Task<IPAddress> ArrivesFromAsync(MeshNamespaces mesh, int member, Socket listener)
+    {
+        using var client = MeshNamespaces.ConnectIn(mesh.Member(member), (IPEndPoint)listener.LocalEndPoint!);
+        using var accepted = await listener.AcceptAsync().WaitAsync(TimeSpan.FromSeconds(10));
+        return ((IPEndPoint)accepted.RemoteEndPoint!).Address;
     }
 
     [Fact]
@@ -60,11 +69,7 @@ public class ExitPointTests
         Assert.Contains($"{MeshNamespaces.HubAddress} via", routes); // the relay and control plane stay on the uplink
 
         // member1 reaches an address only member2 can reach, and arrives from member2's address.
-        using (var client = MeshNamespaces.ConnectIn(mesh.Member(1), new IPEndPoint(IPAddress.Parse("10.204.0.2"), 8080)))
-        using (var accepted = await listener.AcceptAsync().WaitAsync(TimeSpan.FromSeconds(10)))
-        {
-            Assert.Equal(IPAddress.Parse("10.204.0.1"), ((IPEndPoint)accepted.RemoteEndPoint!).Address);
-        }
+        Assert.Equal(IPAddress.Parse("10.204.0.1"), await ArrivesFromAsync(mesh, 1, listener));
 
         Assert.True((await mesh.SendAsync(1, new { command = "exit_point_off" })).GetProperty("success").GetBoolean());
         Assert.DoesNotContain("0.0.0.0/1", (await MeshNamespaces.ExecAsync(mesh.Member(1), "ip", "route")).Output);
@@ -76,5 +81,40 @@ public class ExitPointTests
         Assert.Contains("member2", File.ReadAllText(mesh.HostsFile(1)));
         Assert.True((await mesh.SendAsync(1, new { command = "logout" })).GetProperty("success").GetBoolean());
         Assert.DoesNotContain("member2", File.ReadAllText(mesh.HostsFile(1)));
+    }
+
+    [Fact]
+    public async Task AMandatoryExitPointCarriesTheTrafficOrClosesTheInternetOff()
+    {
+        await using var mesh = await MeshNamespaces.StartAsync(2, seed =>
+        {
+            seed["networks"]![0]!["exitPointDirective"] = new JsonObject { ["mandatory"] = true, ["exitPoint"] = "member2", ["failOpen"] = false };
+            seed["networks"]![1]!["exitPointDirective"] = new JsonObject { ["mandatory"] = true, ["exitPoint"] = "member2", ["failOpen"] = true };
+        });
+
+        // An internet address beyond the hub, outside the mesh and every LAN.
+        Assert.Equal(0, (await MeshNamespaces.ExecAsync(mesh.Hub, "ip", "addr", "add", "198.51.100.1/32", "dev", "lo")).ExitCode);
+        using var listener = MeshNamespaces.ListenIn(mesh.Hub, new IPEndPoint(IPAddress.Parse("198.51.100.1"), 8080));
+        foreach (var member in new[] { 1, 2 })
+        {
+            Assert.True((await mesh.SendAsync(member, new { command = "login_with_auth_key", authKey = "mk-home-ada" })).GetProperty("success").GetBoolean());
+        }
+
+        // member2 does not serve: member1 fails closed, yet still reaches the mesh.
+        Assert.True((await StatusAsync(mesh, 1)).GetProperty("exitPointMandatory").GetBoolean());
+        Assert.Throws<SocketException>(() => MeshNamespaces.ConnectIn(mesh.Member(1), (IPEndPoint)listener.LocalEndPoint!).Dispose());
+        Assert.Equal(0, (await MeshNamespaces.ExecAsync(mesh.Member(1), "ping", "-c", "1", "-W", "5", "100.80.0.2")).ExitCode);
+
+        // member2 serves: member1's traffic leaves through it without `exit-point use`.
+        Assert.True((await mesh.SendAsync(2, new { command = "exit_point_advertise", target = "on" })).GetProperty("success").GetBoolean());
+        await WaitAsync(async () => (await StatusAsync(mesh, 1)).GetProperty("exitPointRoutesActive").GetBoolean(), "the mandated exit point's routes");
+        Assert.Equal(IPAddress.Parse("10.203.2.2"), await ArrivesFromAsync(mesh, 1, listener));
+
+        // A directive that fails open, with its exit point absent from the network: member1 leaves directly.
+        Assert.True((await mesh.SendAsync(1, new { command = "swap_network", networkId = "net-lab" })).GetProperty("success").GetBoolean());
+        var status = await StatusAsync(mesh, 1);
+        Assert.True(status.GetProperty("exitPointFailOpen").GetBoolean());
+        Assert.False(status.GetProperty("exitPointRoutesActive").GetBoolean());
+        Assert.Equal(IPAddress.Parse("10.203.1.2"), await ArrivesFromAsync(mesh, 1, listener));
     }
 }

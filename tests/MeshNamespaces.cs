@@ -4,6 +4,7 @@ using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 
 namespace Melmera.Tests;
 
@@ -51,12 +52,15 @@ internal sealed class MeshNamespaces : IAsyncDisposable
         return dir.FullName;
     }
 
-    public static async Task<MeshNamespaces> StartAsync(int members, params string[] daemonArgs)
+    public static Task<MeshNamespaces> StartAsync(int members, params string[] daemonArgs) => StartAsync(members, _ => { }, daemonArgs);
+
+    /// <summary>As above, with the control-plane stand-in's seed changed by <paramref name="editSeed"/> first.</summary>
+    public static async Task<MeshNamespaces> StartAsync(int members, Action<JsonNode> editSeed, params string[] daemonArgs)
     {
         var mesh = new MeshNamespaces();
         try
         {
-            await mesh.BuildAsync(members, daemonArgs);
+            await mesh.BuildAsync(members, editSeed, daemonArgs);
             return mesh;
         }
         catch
@@ -66,7 +70,7 @@ internal sealed class MeshNamespaces : IAsyncDisposable
         }
     }
 
-    private async Task BuildAsync(int members, string[] daemonArgs)
+    private async Task BuildAsync(int members, Action<JsonNode> editSeed, string[] daemonArgs)
     {
         await Ip("netns", "add", Hub);
         await Ip("-n", Hub, "link", "set", "lo", "up");
@@ -87,7 +91,9 @@ internal sealed class MeshNamespaces : IAsyncDisposable
 
         var stubs = AppContext.BaseDirectory;
         var seed = Path.Combine(folder, "seed.json");
-        File.WriteAllText(seed, File.ReadAllText(Path.Combine(stubs, "seed.json")).Replace("\"127.0.0.1\"", $"\"{HubAddress}\""));
+        var seedJson = JsonNode.Parse(File.ReadAllText(Path.Combine(stubs, "seed.json")))!;
+        editSeed(seedJson);
+        File.WriteAllText(seed, seedJson.ToJsonString().Replace("\"127.0.0.1\"", $"\"{HubAddress}\""));
         Start(Hub, Path.Combine(stubs, "Melmera.Relay.StandIn"), null, "--listen", HubAddress, "--tcp-port", "7443", "--stun-port", "3478");
         Start(Hub, Path.Combine(stubs, "Melmera.ControlPlane.StandIn"), controlPlaneLog, "--listen", HubAddress, "--grpc-port", "5080", "--web-port", "5081", "--seed", seed);
         await WaitForPortAsync(Hub, 5080);

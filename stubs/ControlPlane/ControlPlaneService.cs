@@ -360,6 +360,8 @@ public sealed class ControlPlaneService(ControlPlaneState state, ILogger<Control
                     delta.UpsertedPeers.AddRange(now.Peers.Where(p => !sent.TryGetValue(p.ClientId, out var before) || !before.Equals(p)));
                     delta.RemovedPeerClientIds.AddRange(sent.Keys.Except(now.Peers.Select(p => p.ClientId)));
                     delta.Policy = now.Policy;
+                    delta.ExitPointDirective = now.ExitPointDirective;
+                    delta.PendingUpdate = now.PendingUpdate;
                     sent = now.Peers.ToDictionary(p => p.ClientId);
                 }
 

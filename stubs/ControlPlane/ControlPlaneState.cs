@@ -32,7 +32,12 @@ public sealed class NetworkSeed
     public JsonNode? ShadowingAclJson { get; set; }
     public PolicySeed Policy { get; set; } = new();
     public bool ApproveExitPoints { get; set; }
+    public ExitPointDirectiveSeed? ExitPointDirective { get; set; }
+    public bool PendingUpdate { get; set; }
 }
+
+/// <summary>The administrator's exit-point directive; the exit point is named by its member name.</summary>
+public sealed record ExitPointDirectiveSeed(bool Mandatory, string ExitPoint, bool FailOpen);
 
 public sealed class PolicySeed
 {
@@ -197,11 +202,23 @@ public sealed class ControlPlaneState
                 UpdateWindowTimeZone = network.Policy.UpdateWindowTimeZone,
             },
             Self = members.TryGetValue(clientId, out var self) ? ToPeer(networkId, self) : new NodeMapPeer(),
-            ExitPointDirective = new NodeMapExitPointDirective(),
+            ExitPointDirective = Directive(network, members),
+            PendingUpdate = network.PendingUpdate,
             HeartbeatIntervalSeconds = 15,
         };
         snapshot.Peers.AddRange(members.Values.Where(m => m.ClientId != clientId).Select(m => ToPeer(networkId, m)));
         snapshot.Relays.AddRange(Seed.Relays.Select(r => new RelayInfo { RelayId = r.RelayId, Host = r.Host, Region = r.Region }));
         return snapshot;
     }
+
+    /// <summary>The network's directive, its exit point resolved to that member's client id once it has joined.</summary>
+    private static NodeMapExitPointDirective Directive(NetworkSeed network, Dictionary<string, Member> members) =>
+        network.ExitPointDirective is { } directive
+            ? new NodeMapExitPointDirective
+            {
+                Mandatory = directive.Mandatory,
+                ExitPointClientId = members.Values.FirstOrDefault(m => string.Equals(m.Name, directive.ExitPoint, StringComparison.OrdinalIgnoreCase))?.ClientId ?? string.Empty,
+                FailOpen = directive.FailOpen,
+            }
+            : new NodeMapExitPointDirective();
 }

@@ -24,6 +24,7 @@ internal sealed class ExitPointService
     private (string Adapter, string Cidr)? forwarding;
     private ExitRoutePlan? routes;
     private bool blackhole;
+    private BypassPinState blackholePins = new([], string.Empty);
     private NodeMapPeer? exit;
 
     public ExitPointService(NetworkDataPlaneManager dataPlane, DaemonRuntimeState state, IOptions<TapClientOptions> options, ILogger<ExitPointService> logger)
@@ -91,18 +92,16 @@ internal sealed class ExitPointService
 
             if (routes is null)
             {
+                RemoveBlackhole(plan.BypassHostIps); // it holds the routes' own prefixes
                 var result = ExitRouteManager.ApplyClientRoutes(plan);
                 routes = result.RoutesInstalled ? plan with { BypassHostIps = result.InstalledPins } : null;
             }
 
-            exit = peer;
-            if (routes is not null && blackhole)
+            if (routes is not null)
             {
-                ExitRouteManager.RemoveFailClosedBlackhole();
-                blackhole = false;
+                exit = peer;
+                return;
             }
-
-            return;
         }
 
         if (routes is not null)
@@ -112,14 +111,27 @@ internal sealed class ExitPointService
         }
 
         exit = null;
-        var closeOff = directive.Mandatory && !directive.FailOpen && map is not null;
+        // The mandated exit point itself is never closed off; while the others are, the relay, the peers and the control
+        // plane stay pinned to the uplink, so that they learn when the exit point serves again.
+        var closeOff = directive.Mandatory && !directive.FailOpen && map is not null && directive.ExitPointClientId != map.Self.ClientId;
         if (closeOff && !blackhole)
         {
+            blackholePins = ExitRouteManager.ReconcileBypassPins([], string.Empty, BypassHosts());
             blackhole = ExitRouteManager.InstallFailClosedBlackhole(state.ExitPointAllowLan);
         }
-        else if (!closeOff && blackhole)
+        else if (!closeOff)
+        {
+            RemoveBlackhole([]);
+        }
+    }
+
+    /// <summary>Takes the fail-closed blackhole out, and those of its pins that <paramref name="keptPins"/> does not list.</summary>
+    private void RemoveBlackhole(IReadOnlyList<string> keptPins)
+    {
+        if (blackhole)
         {
             ExitRouteManager.RemoveFailClosedBlackhole();
+            ExitRouteManager.ReconcileBypassPins(blackholePins.Installed, blackholePins.UnderlayGateway, keptPins);
             blackhole = false;
         }
     }
