@@ -13,6 +13,11 @@ public class DaemonControlTests
         Assert.True(status.GetProperty("success").GetBoolean());
         Assert.True(status.GetProperty("status").GetProperty("wantRunning").GetBoolean());
 
+        // configure turns debug logging on and off; without a setting it reports the current one.
+        Assert.Equal("Debug logs enabled.", (await daemon.SendAsync(new { command = "configure", debugLogs = true })).GetProperty("message").GetString());
+        Assert.Equal("Debug logs enabled.", (await daemon.SendAsync(new { command = "configure" })).GetProperty("message").GetString());
+        Assert.Equal("Debug logs disabled.", (await daemon.SendAsync(new { command = "configure", debugLogs = false })).GetProperty("message").GetString());
+
         Assert.True((await daemon.SendAsync(new { command = "stop" })).GetProperty("success").GetBoolean());
         var refused = await daemon.SendAsync(new { command = "ping", target = "100.64.0.2" });
         Assert.False(refused.GetProperty("success").GetBoolean());

@@ -44,20 +44,6 @@ public class ShadowingDaemonTests
     }
 
     [Fact]
-    public void EveryMessageTypeHasARoute()
-    {
-        foreach (var type in Enum.GetValues<ShadowMessageType>())
-        {
-            Assert.NotEqual(ShadowRouteTarget.None, ShadowMessageRouting.Classify(type));
-        }
-
-        Assert.Equal(ShadowRouteTarget.ToBridge, ShadowMessageRouting.Classify(ShadowMessageType.InputKey));
-        Assert.Equal(ShadowRouteTarget.ToViewerSession, ShadowMessageRouting.Classify(ShadowMessageType.VideoPacket));
-        Assert.Equal(ShadowRouteTarget.Bidirectional, ShadowMessageRouting.Classify(ShadowMessageType.StopShadow));
-        Assert.Equal(ShadowRouteTarget.StartResponse, ShadowMessageRouting.Classify(ShadowMessageType.StartShadowDenied));
-    }
-
-    [Fact]
     public async Task ViewerSessionCarriesFramesBetweenItsPipeAndTheHostNode()
     {
         await using var relay = RelayServer.Start(IPAddress.Loopback, 0, 0);

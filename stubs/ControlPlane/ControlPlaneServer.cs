@@ -9,15 +9,12 @@ public sealed class ControlPlaneServer : IAsyncDisposable
 {
     private readonly WebApplication app;
 
-    private ControlPlaneServer(WebApplication app, ControlPlaneState state, IPAddress listen, int grpcPort, int webPort)
+    private ControlPlaneServer(WebApplication app, IPAddress listen, int grpcPort, int webPort)
     {
         this.app = app;
-        State = state;
         GrpcUrl = $"http://{listen}:{grpcPort}";
         WebUrl = $"http://{listen}:{webPort}";
     }
-
-    public ControlPlaneState State { get; }
 
     public string GrpcUrl { get; }
 
@@ -44,7 +41,7 @@ public sealed class ControlPlaneServer : IAsyncDisposable
                 ? Results.Text($"Logged in as {state.Seed.LoginLinkUser}. You can close this page.\n")
                 : Results.NotFound("This login link is unknown, expired or already used.\n"));
         await app.StartAsync();
-        return new ControlPlaneServer(app, state, listen, grpcPort, webPort);
+        return new ControlPlaneServer(app, listen, grpcPort, webPort);
     }
 
     /// <summary>Completes when the host is asked to stop (SIGTERM, Ctrl+C).</summary>

@@ -122,7 +122,9 @@ internal sealed class Commands(DaemonClient daemon, TextWriter output)
             case "networks":
                 return Print(await SendAsync(new DaemonControlRequest { Command = "list_user_networks" }, args), PrintNetworks);
             case "switch":
-                return Print(await SendAsync(new DaemonControlRequest { Command = "swap_network", NetworkId = Single(args, "switch NETWORK") }, []), r => output.WriteLine(r.Message));
+                return Print(
+                    await SendAsync(new DaemonControlRequest { Command = "swap_network", NetworkId = Single(args, "switch NETWORK") }, []),
+                    r => output.WriteLine(r.Message));
             case "login":
                 return await LoginAsync(args);
             case "peers":
@@ -135,13 +137,19 @@ internal sealed class Commands(DaemonClient daemon, TextWriter output)
             case "configure":
                 var debugLogs = Program.TakeOption(args, "--debug-logs") ?? throw new ArgumentException("configure needs --debug-logs on|off");
                 var options = new ConfigureOptions(Program.ParseOnOff(debugLogs, "--debug-logs"));
-                return Print(await SendAsync(new DaemonControlRequest { Command = "configure", DebugLogs = options.DebugLogsEnabled }, args), r => output.WriteLine(r.Message));
+                return Print(
+                    await SendAsync(new DaemonControlRequest { Command = "configure", DebugLogs = options.DebugLogsEnabled }, args),
+                    r => output.WriteLine(r.Message));
             case "exit-point":
                 return await ExitPointAsync(args);
             case "shadow":
                 return await ShadowAsync(args);
             case "update":
-                var update = new UpdateOptions(Program.TakeFlag(args, "--check"), Program.TakeFlag(args, "--force"), Program.TakeOption(args, "--version"), Program.TakeOption(args, "--arch"));
+                var update = new UpdateOptions(
+                    Program.TakeFlag(args, "--check"),
+                    Program.TakeFlag(args, "--force"),
+                    Program.TakeOption(args, "--version"),
+                    Program.TakeOption(args, "--arch"));
                 if (args.Count > 0)
                 {
                     throw new ArgumentException($"unexpected argument '{args[0]}'");
@@ -188,10 +196,14 @@ internal sealed class Commands(DaemonClient daemon, TextWriter output)
         output.WriteLine($"address:    {(s.AssignedIp.Length > 0 ? s.AssignedIp : "-")}");
         output.WriteLine($"user:       {(s.UserEmail.Length > 0 ? s.UserEmail : "-")}");
         output.WriteLine($"peers:      {s.ConnectableDevices.Count} ({s.ConnectableDevices.Count(d => d.Online)} online)");
-        output.WriteLine($"exit point: advertised={Yes(s.ExitPointAdvertised)} approved={Yes(s.ExitPointApproved)} forwarding={Yes(s.ExitPointForwardingActive)}");
+        output.WriteLine(
+            $"exit point: advertised={Yes(s.ExitPointAdvertised)} approved={Yes(s.ExitPointApproved)} " +
+            $"forwarding={Yes(s.ExitPointForwardingActive)}");
         if (s.ExitPointClientId.Length > 0)
         {
-            output.WriteLine($"using exit: {s.ExitPointName} ({s.ExitPointIp}) routes={Yes(s.ExitPointRoutesActive)} mandatory={Yes(s.ExitPointMandatory)} fail-open={Yes(s.ExitPointFailOpen)} allow-lan={Yes(s.ExitPointAllowLan)}");
+            output.WriteLine(
+                $"using exit: {s.ExitPointName} ({s.ExitPointIp}) routes={Yes(s.ExitPointRoutesActive)} " +
+                $"mandatory={Yes(s.ExitPointMandatory)} fail-open={Yes(s.ExitPointFailOpen)} allow-lan={Yes(s.ExitPointAllowLan)}");
         }
 
         output.WriteLine($"auto-update: {(s.AutoUpdateEnabled ? "on" : "off")}");
@@ -203,11 +215,15 @@ internal sealed class Commands(DaemonClient daemon, TextWriter output)
     {
         var t = response.Telemetry!;
         output.WriteLine($"{t.NameInNetwork} ({t.DnsFqdn}) in {t.NetworkName} [{t.NetworkId}]");
-        output.WriteLine($"relay {t.RelayEndpoint} {(t.RelayConnected ? "connected" : "not connected")}, udp port {t.LocalUdpPort}, nat {t.LocalNatType}, fingerprint {t.LocalFingerprint}");
+        output.WriteLine(
+            $"relay {t.RelayEndpoint} {(t.RelayConnected ? "connected" : "not connected")}, " +
+            $"udp port {t.LocalUdpPort}, nat {t.LocalNatType}, fingerprint {t.LocalFingerprint}");
         output.WriteLine($"local endpoints: {string.Join(", ", t.LocalEndpoints)}");
         foreach (var peer in t.Peers)
         {
-            output.WriteLine($"  {peer.PeerName,-20} {peer.OverlayIp,-15} {peer.PathState,-12} {peer.Transport,-5} {peer.TransportEndpoint,-22} {(peer.LatencyMs is { } ms ? $"{ms} ms" : "-")}");
+            output.WriteLine(
+                $"  {peer.PeerName,-20} {peer.OverlayIp,-15} {peer.PathState,-12} {peer.Transport,-5} " +
+                $"{peer.TransportEndpoint,-22} {(peer.LatencyMs is { } ms ? $"{ms} ms" : "-")}");
         }
     }
 
@@ -215,7 +231,9 @@ internal sealed class Commands(DaemonClient daemon, TextWriter output)
     {
         foreach (var network in response.Memberships ?? [])
         {
-            output.WriteLine($"{(network.IsActive ? "*" : " ")} {network.NetworkId,-14} {network.NetworkName,-16} {network.NameInNetwork,-16} {network.AssignedIp,-15} {network.Status}");
+            output.WriteLine(
+                $"{(network.IsActive ? "*" : " ")} {network.NetworkId,-14} {network.NetworkName,-16} " +
+                $"{network.NameInNetwork,-16} {network.AssignedIp,-15} {network.Status}");
         }
     }
 
@@ -265,7 +283,8 @@ internal sealed class Commands(DaemonClient daemon, TextWriter output)
 
             foreach (var device in devices)
             {
-                var line = $"{device.ComputerName,-20} {device.AssignedIp,-15} {(device.Online ? "online" : "offline"),-8}{(device.ExitPoint ? " exit-point" : string.Empty)}";
+                var line = $"{device.ComputerName,-20} {device.AssignedIp,-15} {(device.Online ? "online" : "offline"),-8}" +
+                    $"{(device.ExitPoint ? " exit-point" : string.Empty)}";
                 if (options.IncludeStatuses && device.ConnectionStatus is { } status)
                 {
                     line += $" {status.State} {status.Endpoint} {status.RoundTripTimeMilliseconds:0.##} ms";
@@ -311,13 +330,20 @@ internal sealed class Commands(DaemonClient daemon, TextWriter output)
                     await Task.Delay(1000);
                 }
 
-                var response = await daemon.SendAsync(new DaemonControlRequest { Command = "ping", Target = target.RequestTarget, TimeoutMilliseconds = options.TimeoutMilliseconds });
+                var response = await daemon.SendAsync(new DaemonControlRequest
+                {
+                    Command = "ping",
+                    Target = target.RequestTarget,
+                    TimeoutMilliseconds = options.TimeoutMilliseconds,
+                });
                 if (response.Success && response.Ping is { } ping)
                 {
                     summary.RecordSuccess(ping);
                     if (!options.OnlyResults)
                     {
-                        output.WriteLine($"reply from {ping.DisplayName} ({ping.AssignedIp}): time={ping.RoundTripTimeMilliseconds:0.##} ms via {ping.TransportKind} {ping.TransportEndpoint}");
+                        output.WriteLine(
+                            $"reply from {ping.DisplayName} ({ping.AssignedIp}): time={ping.RoundTripTimeMilliseconds:0.##} ms " +
+                            $"via {ping.TransportKind} {ping.TransportEndpoint}");
                     }
 
                     if (options.UntilDirect && summary.P2pCount > 0)
@@ -340,7 +366,9 @@ internal sealed class Commands(DaemonClient daemon, TextWriter output)
                 }
             }
 
-            output.WriteLine($"{summary.DisplayName} ({summary.AssignedIp}): {summary.P2pCount} direct, {summary.ErpfServerCount} relayed, {summary.TimeoutCount} lost, average {summary.GetAverageRoundTripTimeText()}");
+            output.WriteLine(
+                $"{summary.DisplayName} ({summary.AssignedIp}): {summary.P2pCount} direct, {summary.ErpfServerCount} relayed, " +
+                $"{summary.TimeoutCount} lost, average {summary.GetAverageRoundTripTimeText()}");
             failed |= summary.P2pCount + summary.ErpfServerCount == 0 || (options.UntilDirect && summary.P2pCount == 0);
         }
 
@@ -368,7 +396,10 @@ internal sealed class Commands(DaemonClient daemon, TextWriter output)
                 output.WriteLine($"{network.NetworkName} [{network.NetworkId}]");
                 foreach (var rule in AclQueryEvaluator.ParseRules(network.InboundRules))
                 {
-                    output.WriteLine($"  {rule.Action.ToString().ToLowerInvariant(),-6} {rule.Name}: {string.Join(',', rule.SourceSelectors)} -> {string.Join(',', rule.DestinationSelectors)} ports {string.Join(',', rule.Ports)} proto {string.Join(',', rule.Protocols)}{(rule.Enabled ? string.Empty : " (disabled)")}");
+                    output.WriteLine(
+                        $"  {rule.Action.ToString().ToLowerInvariant(),-6} {rule.Name}: {string.Join(',', rule.SourceSelectors)} " +
+                        $"-> {string.Join(',', rule.DestinationSelectors)} ports {string.Join(',', rule.Ports)} " +
+                        $"proto {string.Join(',', rule.Protocols)}{(rule.Enabled ? string.Empty : " (disabled)")}");
                 }
             }
 
@@ -389,7 +420,9 @@ internal sealed class Commands(DaemonClient daemon, TextWriter output)
         var result = AclQueryEvaluator.Evaluate(rules, from, to, candidate);
         if (options.JsonOutput)
         {
-            output.WriteLine(JsonSerializer.Serialize(new DaemonAclQueryOutput { Acls = acls, Query = result }, Indented.GetTypeInfo(typeof(DaemonAclQueryOutput))));
+            output.WriteLine(JsonSerializer.Serialize(
+                new DaemonAclQueryOutput { Acls = acls, Query = result },
+                Indented.GetTypeInfo(typeof(DaemonAclQueryOutput))));
         }
         else
         {
@@ -407,11 +440,15 @@ internal sealed class Commands(DaemonClient daemon, TextWriter output)
         {
             case "advertise":
                 var enabled = Program.ParseOnOff(Single(args, "exit-point advertise on|off"), "advertise");
-                return Print(await daemon.SendAsync(new DaemonControlRequest { Command = "exit_point_advertise", Target = enabled ? "on" : "off" }), r => output.WriteLine(r.Message ?? "done"));
+                return Print(
+                    await daemon.SendAsync(new DaemonControlRequest { Command = "exit_point_advertise", Target = enabled ? "on" : "off" }),
+                    r => output.WriteLine(r.Message ?? "done"));
             case "use":
                 var allowLan = Program.TakeFlag(args, "--allow-lan");
                 var options = new ExitPointUseOptions(Single(args, "exit-point use TARGET [--allow-lan]"), allowLan);
-                return Print(await daemon.SendAsync(new DaemonControlRequest { Command = "exit_point_use", Target = options.Target }), r => output.WriteLine(r.Message ?? "done"));
+                return Print(
+                    await daemon.SendAsync(new DaemonControlRequest { Command = "exit_point_use", Target = options.Target }),
+                    r => output.WriteLine(r.Message ?? "done"));
             case "off":
                 return Print(await SendAsync(new DaemonControlRequest { Command = "exit_point_off" }, args), r => output.WriteLine(r.Message ?? "done"));
             default:
@@ -426,7 +463,9 @@ internal sealed class Commands(DaemonClient daemon, TextWriter output)
         switch (action)
         {
             case "list":
-                return Print(await daemon.SendAsync(new DaemonControlRequest { Command = "shadow_list_sessions", Target = Single(args, "shadow list TARGET") }), PrintShadow);
+                return Print(
+                    await daemon.SendAsync(new DaemonControlRequest { Command = "shadow_list_sessions", Target = Single(args, "shadow list TARGET") }),
+                    PrintShadow);
             case "start":
                 var control = Program.TakeFlag(args, "--control");
                 var capture = Program.TakeOption(args, "--capture");
@@ -444,8 +483,12 @@ internal sealed class Commands(DaemonClient daemon, TextWriter output)
                     ShadowCaptureAlgorithm = capture,
                 }), PrintShadow);
             case "stop":
-                var id = ulong.TryParse(Single(args, "shadow stop ID"), out var parsed) ? parsed : throw new ArgumentException("a shadow session id is a number");
-                return Print(await daemon.SendAsync(new DaemonControlRequest { Command = "shadow_stop", ShadowSessionId = id }), r => output.WriteLine(r.Message ?? "stopped"));
+                var id = ulong.TryParse(Single(args, "shadow stop ID"), out var parsed)
+                    ? parsed
+                    : throw new ArgumentException("a shadow session id is a number");
+                return Print(
+                    await daemon.SendAsync(new DaemonControlRequest { Command = "shadow_stop", ShadowSessionId = id }),
+                    r => output.WriteLine(r.Message ?? "stopped"));
             default:
                 throw new ArgumentException($"unknown shadow action '{action}'");
         }
@@ -456,7 +499,9 @@ internal sealed class Commands(DaemonClient daemon, TextWriter output)
         var shadow = response.Shadow!;
         if (shadow.ShadowSessionId != 0)
         {
-            output.WriteLine($"shadow session {shadow.ShadowSessionId}: {shadow.Width}x{shadow.Height}, control {(shadow.ControlGranted ? "granted" : "not granted")}, view pipe {shadow.ViewPipeName}");
+            output.WriteLine(
+                $"shadow session {shadow.ShadowSessionId}: {shadow.Width}x{shadow.Height}, " +
+                $"control {(shadow.ControlGranted ? "granted" : "not granted")}, view pipe {shadow.ViewPipeName}");
             return;
         }
 
@@ -466,7 +511,9 @@ internal sealed class Commands(DaemonClient daemon, TextWriter output)
             return;
         }
 
-        output.WriteLine($"allowed (control {(shadow.ControlAllowed ? "allowed" : "not allowed")}, consent {(shadow.ConsentRequired ? "required" : "not required")})");
+        output.WriteLine(
+            $"allowed (control {(shadow.ControlAllowed ? "allowed" : "not allowed")}, " +
+            $"consent {(shadow.ConsentRequired ? "required" : "not required")})");
         foreach (var session in shadow.Sessions)
         {
             output.WriteLine($"  {session.SessionId,5} {session.SessionType,-10} {session.UserName,-20} {session.State}");

@@ -32,12 +32,6 @@ internal static class PacketValidation
     {
         var bytes = IPAddress.Parse(mask).GetAddressBytes();
         var value = (uint)(bytes[0] << 24 | bytes[1] << 16 | bytes[2] << 8 | bytes[3]);
-        var prefix = System.Numerics.BitOperations.PopCount(value);
-        if (prefix < 32 && value << prefix != 0)
-        {
-            throw new ArgumentException($"'{mask}' is not a contiguous subnet mask.", nameof(mask));
-        }
-
-        return prefix;
+        return System.Numerics.BitOperations.PopCount(value);
     }
 }

@@ -22,7 +22,7 @@ public sealed class Node
     private readonly NodeManager manager;
     private readonly object sync = new();
     private readonly Queue<byte[]> queued = new();
-    private readonly ConcurrentDictionary<ulong, TaskCompletionSource<MessageRoute>> pendingPings = new();
+    private readonly ConcurrentDictionary<ulong, TaskCompletionSource> pendingPings = new();
     private readonly long createdTicks = Stopwatch.GetTimestamp();
     private NoiseIkSession? session;
     private long handshakeStartedTicks;
@@ -90,7 +90,7 @@ public sealed class Node
         var id = BinaryPrimitives.ReadUInt64BigEndian(RandomNumberGenerator.GetBytes(8));
         var body = new byte[16];
         BinaryPrimitives.WriteUInt64BigEndian(body, id);
-        var answered = new TaskCompletionSource<MessageRoute>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var answered = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         pendingPings[id] = answered;
         try
         {
@@ -133,7 +133,7 @@ public sealed class Node
                 }
 
                 queued.Enqueue(plaintext);
-                handshake = NextHandshakeLocked(force: false);
+                handshake = NextHandshakeLocked();
             }
         }
 
@@ -149,7 +149,7 @@ public sealed class Node
         byte[]? handshake;
         lock (sync)
         {
-            handshake = session is null ? NextHandshakeLocked(force: false) : null;
+            handshake = session is null ? NextHandshakeLocked() : null;
         }
 
         if (handshake is not null)
@@ -178,7 +178,7 @@ public sealed class Node
                 return;
             }
 
-            handshake = NextHandshakeLocked(force: false);
+            handshake = NextHandshakeLocked();
         }
 
         if (handshake is not null)
@@ -187,7 +187,7 @@ public sealed class Node
         }
     }
 
-    private byte[]? NextHandshakeLocked(bool force)
+    private byte[]? NextHandshakeLocked()
     {
         if (session is null || session.Role != NoiseRole.Initiator)
         {
@@ -200,7 +200,7 @@ public sealed class Node
             handshakeStartedTicks = Stopwatch.GetTimestamp();
         }
 
-        if (!force && handshakeSentTicks != 0 && Stopwatch.GetElapsedTime(handshakeSentTicks) < HandshakeRetry)
+        if (handshakeSentTicks != 0 && Stopwatch.GetElapsedTime(handshakeSentTicks) < HandshakeRetry)
         {
             return null;
         }
@@ -209,8 +209,8 @@ public sealed class Node
         return RelayProtocol.BuildNodeMessage(NodeMessageType.NoiseHandshakeInit, session.CreateInitiatorMessage1());
     }
 
-    /// <summary>Handles a node message from the peer, received over <paramref name="route"/>.</summary>
-    internal void HandleNodeMessage(byte[] message, MessageRoute route)
+    /// <summary>Handles a node message from the peer, received over the relay or the direct path.</summary>
+    internal void HandleNodeMessage(byte[] message)
     {
         if (!RelayProtocol.TryParseNodeMessage(message, out var type, out byte[] body))
         {
@@ -228,7 +228,7 @@ public sealed class Node
                     OnHandshakeResponse(body);
                     break;
                 case NodeMessageType.EncryptedPacket:
-                    OnEncrypted(body, route);
+                    OnEncrypted(body);
                     break;
             }
         }
@@ -306,7 +306,7 @@ public sealed class Node
         }
     }
 
-    private void OnEncrypted(byte[] body, MessageRoute route)
+    private void OnEncrypted(byte[] body)
     {
         byte[] plaintext;
         lock (sync)
@@ -334,7 +334,7 @@ public sealed class Node
             case SecureNodePayloadType.PingResponse when payload.Length >= 8:
                 if (pendingPings.TryGetValue(BinaryPrimitives.ReadUInt64BigEndian(payload), out var pending))
                 {
-                    pending.TrySetResult(route);
+                    pending.TrySetResult();
                 }
 
                 break;

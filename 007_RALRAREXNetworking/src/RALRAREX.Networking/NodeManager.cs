@@ -227,7 +227,7 @@ public sealed class NodeManager : IAsyncDisposable
         // Only peers whose key we already know (from the membership) are answered.
         if (nodesByKeyHash.TryGetValue(Convert.ToHexString(e.SenderKeyHash), out var node))
         {
-            node.HandleNodeMessage(e.Payload, MessageRoute.Relay);
+            node.HandleNodeMessage(e.Payload);
         }
         else
         {

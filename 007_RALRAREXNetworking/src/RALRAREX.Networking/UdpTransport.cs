@@ -244,7 +244,7 @@ internal sealed class UdpTransport : IDisposable
                     path.LastSeenTicks = Stopwatch.GetTimestamp();
                 }
 
-                node.HandleNodeMessage(body, MessageRoute.Udp);
+                node.HandleNodeMessage(body);
                 break;
         }
     }

@@ -36,7 +36,7 @@ internal sealed class ControlPlaneSession : IDisposable
         sessionPath = Path.Combine(Program.StateDirectory(optionsAccessor.Value), "session.secret");
         foreach (var url in new[] { options.ServerUrl, options.FallbackServerUrl }.Where(u => !string.IsNullOrWhiteSpace(u)))
         {
-            var handler = new SocketsHttpHandler { EnableMultipleHttp2Connections = true };
+            var handler = new SocketsHttpHandler();
             if (options.UnsafeSkipTlsValidation)
             {
                 handler.SslOptions.RemoteCertificateValidationCallback = (_, _, _, _) => true;

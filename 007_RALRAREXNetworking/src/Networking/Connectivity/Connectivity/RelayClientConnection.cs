@@ -64,8 +64,6 @@ public sealed class RelayClient : IAsyncDisposable
 
     public event EventHandler<RelayPeerGoneEventArgs>? PeerGone;
 
-    public event EventHandler<RelayRestartingEventArgs>? Restarting;
-
     /// <summary>Connects and authenticates; returns at once when already connected. Safe to call again after a failure.</summary>
     public async Task ConnectAsync(CancellationToken cancellationToken)
     {
@@ -210,9 +208,8 @@ public sealed class RelayClient : IAsyncDisposable
                 evicted |= goneReason == RelayPeerGoneReason.DuplicateEvicted;
                 PeerGone?.Invoke(this, new RelayPeerGoneEventArgs { PeerKeyHash = keyHash, Reason = goneReason, RelayEndpoint = Endpoint });
                 break;
-            case RelayMessageType.Restarting when RelayProtocol.TryParseRestarting(frame.Payload, out var after, out var tryFor):
+            case RelayMessageType.Restarting when RelayProtocol.TryParseRestarting(frame.Payload, out var after, out _):
                 reconnectAfterMs = after;
-                Restarting?.Invoke(this, new RelayRestartingEventArgs { ReconnectAfterMs = after, TryForMs = tryFor, RelayEndpoint = Endpoint });
                 break;
             case RelayMessageType.Ping:
                 _ = WriteFrameAsync(RelayProtocol.BuildFrame(RelayMessageType.Pong, frame.Payload), CancellationToken.None);

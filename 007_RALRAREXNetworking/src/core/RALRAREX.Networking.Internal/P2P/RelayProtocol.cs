@@ -190,14 +190,6 @@ namespace RALRAREX.Networking.Internal
             return true;
         }
 
-        public static byte[] BuildRestarting(uint reconnectAfterMs, uint tryForMs)
-        {
-            var payload = new byte[8];
-            BinaryPrimitives.WriteUInt32BigEndian(payload, reconnectAfterMs);
-            BinaryPrimitives.WriteUInt32BigEndian(payload.AsSpan(4), tryForMs);
-            return payload;
-        }
-
         public static bool TryParseRestarting(byte[] payload, out uint reconnectAfterMs, out uint tryForMs)
         {
             reconnectAfterMs = tryForMs = 0;
