@@ -109,6 +109,7 @@ public class ExitPointTests
         Assert.True((await mesh.SendAsync(2, new { command = "exit_point_advertise", target = "on" })).GetProperty("success").GetBoolean());
         await WaitAsync(async () => (await StatusAsync(mesh, 1)).GetProperty("exitPointRoutesActive").GetBoolean(), "the mandated exit point's routes");
         Assert.Equal(IPAddress.Parse("10.203.2.2"), await ArrivesFromAsync(mesh, 1, listener));
+        Assert.Contains("through member2", (await mesh.SendAsync(1, new { command = "exit_point_off" })).GetProperty("message").GetString());
 
         // A directive that fails open, with its exit point absent from the network: member1 leaves directly.
         Assert.True((await mesh.SendAsync(1, new { command = "swap_network", networkId = "net-lab" })).GetProperty("success").GetBoolean());

@@ -33,6 +33,11 @@ internal sealed partial class TapClientController
         state.SetSelectedExitPoint(peer.ClientId);
         await exitPoints.ApplyAsync(membership.Current);
         var status = GetStatus();
+        if (status.ExitPointMandatory)
+        {
+            return MandatoryExitPointAnswer(status);
+        }
+
         return status.ExitPointRoutesActive
             ? new DaemonCommandResult { Success = true, Message = $"Internet traffic now leaves through {peer.ComputerName}.", Status = status }
             : new DaemonCommandResult { Success = false, Code = "routes_failed", Error = "The exit point's routes could not be installed.", Status = status };
@@ -42,6 +47,21 @@ internal sealed partial class TapClientController
     {
         state.SetSelectedExitPoint(string.Empty);
         await exitPoints.ApplyAsync(membership.Current);
-        return new DaemonCommandResult { Success = true, Message = "Internet traffic leaves directly again.", Status = GetStatus() };
+        var status = GetStatus();
+        return status.ExitPointMandatory
+            ? MandatoryExitPointAnswer(status)
+            : new DaemonCommandResult { Success = true, Message = "Internet traffic leaves directly again.", Status = status };
     }
+
+    /// <summary>A mandatory directive wins over the user's choice, which stays stored; the answer says where traffic leaves.</summary>
+    private DaemonCommandResult MandatoryExitPointAnswer(DaemonStatusSnapshot status) => new()
+    {
+        Success = true,
+        Message = status.ExitPointRoutesActive
+            ? $"The network's exit point directive applies: internet traffic leaves through {status.ExitPointName}."
+            : exitPoints.ClosedOff
+                ? "The network's mandatory exit point is not serving: internet traffic is closed off."
+                : "The network's exit point directive applies: internet traffic leaves directly.",
+        Status = status,
+    };
 }

@@ -40,6 +40,9 @@ internal sealed class ExitPointService
 
     public bool ForwardingActive => forwarding is not null;
 
+    /// <summary>A mandatory directive's exit point does not serve and the internet is blackholed.</summary>
+    public bool ClosedOff => blackhole;
+
     /// <summary>Brings forwarding and client routes in line with the map and the user's choice.</summary>
     public async Task ApplyAsync(NodeMapState? map)
     {
