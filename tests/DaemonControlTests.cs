@@ -29,6 +29,20 @@ public class DaemonControlTests
     }
 
     [Fact]
+    public void AnUnreadableNodeSecretIsKeptWhenANewOneIsMade()
+    {
+        var folder = Directory.CreateTempSubdirectory("melmerad-secret").FullName;
+        var path = Path.Combine(folder, "node.secret");
+        const string sealedOnWindows = "{\"Version\":1,\"Encryption\":\"dpapi-machine\",\"PayloadBase64\":\"AAAA\"}";
+        File.WriteAllText(path, sealedOnWindows);
+
+        TAPClient.NodeSecretStore.LoadOrCreate(path, Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance);
+
+        Assert.NotEqual(sealedOnWindows, File.ReadAllText(path));
+        Assert.Contains(Directory.GetFiles(folder, "node.secret.*.unreadable"), kept => File.ReadAllText(kept) == sealedOnWindows);
+    }
+
+    [Fact]
     public async Task ProcessorRefusesBadRequests()
     {
         await using var daemon = await DaemonTestHost.StartAsync();

@@ -38,7 +38,8 @@ public class ExitPointTests
     [Fact]
     public async Task TrafficLeavesThroughAnApprovedExitPointUntilItIsTurnedOff()
     {
-        await using var mesh = await MeshNamespaces.StartAsync(2, "--dns-enable-hosts-injection", "true");
+        // A fallback control plane whose name does not resolve is not pinned, and keeps nothing else from working.
+        await using var mesh = await MeshNamespaces.StartAsync(2, "--dns-enable-hosts-injection", "true", "--fallback-server-url", "http://controlplane.invalid:5080");
         var beyond = await mesh.AddBeyondAsync(2);
         using var listener = MeshNamespaces.ListenIn(beyond, new IPEndPoint(IPAddress.Parse("10.204.0.2"), 8080));
         foreach (var member in new[] { 1, 2 })

@@ -80,6 +80,9 @@ internal sealed class MeshNamespaces : IAsyncDisposable
         {
             var member = Member(i);
             await Ip("netns", "add", member);
+            // Name lookups in a member fail at once: nothing answers DNS on its loopback.
+            Directory.CreateDirectory($"/etc/netns/{member}");
+            File.WriteAllText($"/etc/netns/{member}/resolv.conf", "nameserver 127.0.0.1\n");
             await Ip("-n", member, "link", "set", "lo", "up");
             await Ip("link", "add", $"{member}h", "netns", Hub, "type", "veth", "peer", "name", $"{member}v", "netns", member);
             await Ip("-n", Hub, "addr", "add", $"10.203.{i}.1/24", "dev", $"{member}h");
@@ -274,6 +277,10 @@ internal sealed class MeshNamespaces : IAsyncDisposable
         {
             using var process = Process.Start(StartInfo("ip", ["netns", "del", ns]))!;
             await process.WaitForExitAsync();
+            if (Directory.Exists($"/etc/netns/{ns}"))
+            {
+                Directory.Delete($"/etc/netns/{ns}", recursive: true);
+            }
         }
     }
 }

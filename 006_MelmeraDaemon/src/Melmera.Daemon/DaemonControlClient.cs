@@ -377,10 +377,18 @@ public class DaemonControlClient
             throw new PlatformNotSupportedException();
 
         var client = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
-        if (currentTimeout)
-            await client.ConnectAsync(ct);
-        else
-            await client.ConnectAsync(timeoutMs, ct);
+        try
+        {
+            if (currentTimeout)
+                await client.ConnectAsync(ct);
+            else
+                await client.ConnectAsync(timeoutMs, ct);
+        }
+        catch
+        {
+            await client.DisposeAsync();
+            throw;
+        }
         return client;
     }
 }

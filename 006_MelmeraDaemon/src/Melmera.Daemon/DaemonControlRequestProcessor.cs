@@ -33,9 +33,10 @@ internal sealed class DaemonControlRequestProcessor
         };
 
         DaemonControlResponse response;
+        string? rawRequest = null;
         try
         {
-            string? rawRequest = await ReadRequestLineAsync(reader, cancellationToken);
+            rawRequest = await ReadRequestLineAsync(reader, cancellationToken);
             response = string.IsNullOrWhiteSpace(rawRequest)
                 ? new DaemonControlResponse { Success = false, Error = "Empty request." }
                 : await ProcessAsync(rawRequest, callerSidResolver, cancellationToken);
@@ -51,11 +52,12 @@ internal sealed class DaemonControlRequestProcessor
         catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
         {
             // The bounded read deadline fired while the client was still
-            // dribbling bytes. Surface a clean error instead of leaking.
+            // dribbling bytes, or the command's own deadline fired.
+            // Surface a clean error instead of leaking.
             response = new DaemonControlResponse
             {
                 Success = false,
-                Error = "Request read timed out."
+                Error = rawRequest is null ? "Request read timed out." : "Command timed out."
             };
         }
 

@@ -9,6 +9,7 @@ internal sealed class DaemonRuntimeState
     private static readonly string DefaultRuntimeStatePath = PlatformPaths.DefaultRuntimeStatePath;
     private readonly string runtimeStatePath;
     private readonly object stateLock = new();
+    private readonly object persistLock = new();
     private string membershipState = "starting";
     private string joinStatus = "starting";
     private List<ConnectableDeviceSnapshot> connectableDevices = [];
@@ -260,34 +261,38 @@ internal sealed class DaemonRuntimeState
 
     private void TryPersistState()
     {
-        try
+        // One writer at a time: the snapshot and its move together, so a newer state is never overwritten by an older one.
+        lock (this.persistLock)
         {
-            DaemonRuntimePersistedState payload;
-            lock (this.stateLock)
+            try
             {
-                payload = new DaemonRuntimePersistedState
+                DaemonRuntimePersistedState payload;
+                lock (this.stateLock)
                 {
-                    WantRunning = this.wantRunning,
-                    AdvertiseExitPoint = this.advertiseExitPoint,
-                    SelectedExitPointClientId = this.selectedExitPointClientId,
-                    ExitPointAllowLan = true
-                };
-            }
+                    payload = new DaemonRuntimePersistedState
+                    {
+                        WantRunning = this.wantRunning,
+                        AdvertiseExitPoint = this.advertiseExitPoint,
+                        SelectedExitPointClientId = this.selectedExitPointClientId,
+                        ExitPointAllowLan = true
+                    };
+                }
 
-            var directory = Path.GetDirectoryName(this.runtimeStatePath);
-            if (!string.IsNullOrWhiteSpace(directory))
+                var directory = Path.GetDirectoryName(this.runtimeStatePath);
+                if (!string.IsNullOrWhiteSpace(directory))
+                {
+                    Directory.CreateDirectory(directory);
+                }
+
+                var raw = JsonSerializer.SerializeToUtf8Bytes(payload, TapClientJsonSerializerContext.Default.DaemonRuntimePersistedState);
+                var tempPath = this.runtimeStatePath + ".tmp";
+                File.WriteAllBytes(tempPath, raw);
+                File.Move(tempPath, this.runtimeStatePath, overwrite: true);
+            }
+            catch
             {
-                Directory.CreateDirectory(directory);
+                // Persistence is best-effort.
             }
-
-            var raw = JsonSerializer.SerializeToUtf8Bytes(payload, TapClientJsonSerializerContext.Default.DaemonRuntimePersistedState);
-            var tempPath = this.runtimeStatePath + ".tmp";
-            File.WriteAllBytes(tempPath, raw);
-            File.Move(tempPath, this.runtimeStatePath, overwrite: true);
-        }
-        catch
-        {
-            // Persistence is best-effort.
         }
     }
 

@@ -279,6 +279,8 @@ internal sealed partial class TapClientController
         }
 
         membership.NodeMapApplied += OnApplied;
+        // The callers wait FirstMapWait at most; then the handler goes, whether a map came or the command failed.
+        _ = Task.Delay(FirstMapWait).ContinueWith(_ => membership.NodeMapApplied -= OnApplied, TaskScheduler.Default);
         return applied.Task;
     }
 

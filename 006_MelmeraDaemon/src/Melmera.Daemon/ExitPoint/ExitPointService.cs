@@ -62,6 +62,13 @@ internal sealed class ExitPointService
     private void ApplyExitSide(NodeMapState? map, string adapter)
     {
         var serve = map is not null && adapter.Length > 0 && map.Self.ExitPoint && state.AdvertiseExitPoint;
+        if (serve && forwarding is { } stale && stale != (adapter, OverlayCidr(map!.Self.AssignedIp)))
+        {
+            // The adapter or the overlay address changed: forwarding moves to the new ones.
+            ExitRouteManager.DisableExitForwarding(stale.Adapter, stale.Cidr);
+            forwarding = null;
+        }
+
         if (serve && forwarding is null)
         {
             var cidr = OverlayCidr(map!.Self.AssignedIp);
@@ -147,9 +154,16 @@ internal sealed class ExitPointService
         {
             if (Uri.TryCreate(url, UriKind.Absolute, out var uri))
             {
-                hosts.AddRange(IPAddress.TryParse(uri.Host, out var literal)
-                    ? [literal.ToString()]
-                    : Dns.GetHostAddresses(uri.Host).Where(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork).Select(a => a.ToString()));
+                try
+                {
+                    hosts.AddRange(IPAddress.TryParse(uri.Host, out var literal)
+                        ? [literal.ToString()]
+                        : Dns.GetHostAddresses(uri.Host).Where(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork).Select(a => a.ToString()));
+                }
+                catch (System.Net.Sockets.SocketException ex)
+                {
+                    logger.LogWarning("Control plane host {Host} not resolved, not pinned: {Message}", uri.Host, ex.Message);
+                }
             }
         }
 

@@ -122,16 +122,23 @@ internal sealed class ShadowRouter : BackgroundService
                     user = new ShadowSessionUser(userName, userGroups);
                 }
 
+                var controlGranted = this.sessionAudit.TryGetValue(bridge.ShadowSessionId, out var started)
+                    && started.ControlGranted;
                 var decision = ShadowStartGate.Evaluate(
                     this.sessionResolver.IsSupported,
                     allowShadowing,
                     bridge.ViewerIdentity,
                     inboundJson,
                     user,
-                    false);
+                    controlGranted);
                 if (!decision.Allowed)
                 {
                     reason = decision.DenyReason;
+                }
+                else if (controlGranted && !decision.ControlGranted)
+                {
+                    // Input control was withdrawn; a control-granted session can't drop to view-only in place.
+                    reason = "acl";
                 }
             }
 

@@ -536,9 +536,16 @@ internal sealed class NetworkDataPlaneManager : INetworkDataPlaneAccess
     }
 
     // Fast path relies on ITunDevice.WritePacketAsync completing synchronously (never awaited); if it ever yields, fall back to the queue.
-    if (!context.InboundWriteGate.Wait(0))
+    try
     {
-      return false;
+      if (!context.InboundWriteGate.Wait(0))
+      {
+        return false;
+      }
+    }
+    catch (ObjectDisposedException)
+    {
+      return false; // the network is being stopped
     }
 
     try
@@ -703,7 +710,7 @@ internal sealed class NetworkDataPlaneManager : INetworkDataPlaneAccess
       {
         SingleReader = true,
         SingleWriter = false,
-        FullMode = BoundedChannelFullMode.DropOldest,
+        FullMode = BoundedChannelFullMode.Wait,
       });
 
       var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);

@@ -74,9 +74,13 @@ internal static class NodeSecretStore
             }
             catch (Exception ex)
             {
+                // Keep the unreadable file: it holds the node's identity keys.
+                var keptPath = $"{fullPath}.{DateTime.UtcNow:yyyyMMddHHmmss}.unreadable";
+                File.Move(fullPath, keptPath);
                 logger.LogWarning(
                     ex,
-                    "Failed to parse existing node.secret. Regenerating.");
+                    "Failed to parse existing node.secret; kept it as {KeptPath}. Regenerating.",
+                    keptPath);
             }
         }
 

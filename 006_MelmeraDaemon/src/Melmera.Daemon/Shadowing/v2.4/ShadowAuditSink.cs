@@ -76,9 +76,8 @@ internal sealed class ShadowAuditSink
     {
         while (events.TryDequeue(out _))
         {
+            Interlocked.Decrement(ref count);
         }
-
-        Interlocked.Exchange(ref count, 0);
     }
 }
 

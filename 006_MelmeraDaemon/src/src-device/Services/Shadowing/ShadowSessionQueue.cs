@@ -67,18 +67,15 @@ internal sealed class ShadowSessionQueue
     public bool TryEnqueue(ShadowMessage message)
     {
         var type = (int)message.Type;
+        if (!channel.Writer.TryWrite(message))
+            return false;
+
+        // Credit the message only once the channel took it (an overflow drop has
+        // already released its credit in OnDropped), so the reader never
+        // discards an older message for a newer one that is not queued.
         if (coalesced[type])
             Interlocked.Increment(ref pendingByType[type]);
-
-        if (channel.Writer.TryWrite(message))
-            return true;
-
-        // The writer refused this message: it was never delivered, so release
-        // its pending credit — otherwise a later supersede would consume it and
-        // let a genuinely-new message of this type vanish.
-        if (coalesced[type])
-            Interlocked.Decrement(ref pendingByType[type]);
-        return false;
+        return true;
     }
 
     // Fires for every message the channel drops on overflow.
