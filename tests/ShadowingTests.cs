@@ -145,6 +145,12 @@ public class ShadowingTests
         Assert.False(receiver.ShouldInject(first.Sequence));
         sender.OnAck(second.Sequence, 500);
         Assert.Equal(0, sender.InFlightCount);
+
+        // A key pressed while engaged is released at teardown with the scan code it was pressed with.
+        var arbiter = new HookKeyArbiter();
+        arbiter.Engage([]);
+        Assert.Equal(HookKeyDecision.Forward, arbiter.Decide(0xA3, 0x1D, extended: true, down: true));
+        Assert.Equal(new PressedKey(0xA3, 0x1D, 1), Assert.Single(arbiter.Disengage()));
     }
 
     [Fact]
@@ -161,8 +167,15 @@ public class ShadowingTests
         viewer.OnHelloSent(0);
         Assert.Equal(ShadowStreamMode.Video, viewer.OnConfig(result.Config).Mode);
 
-        Assert.Equal(ShadowStreamMode.Tiles, host.Negotiate(new ShadowStreamHello { Codecs = ["vp9"] }, caps).Mode);
+        var declined = host.Negotiate(new ShadowStreamHello { Codecs = ["vp9"] }, caps);
+        Assert.Equal(ShadowStreamMode.Tiles, declined.Mode);
         Assert.False(host.CanEmitVideo);
+
+        // A decline is an answer: the hello is not reported as timed out afterwards.
+        var declinedViewer = new ViewerStreamNegotiator(timeoutMs: 3000);
+        declinedViewer.OnHelloSent(0);
+        Assert.Equal(ShadowStreamMode.Tiles, declinedViewer.OnConfig(declined.Config).Mode);
+        Assert.False(declinedViewer.IsHelloTimedOut(5000));
     }
 
     [Fact]

@@ -183,12 +183,20 @@ public sealed class ReliableInputSender
 
     private uint FirstKey()
     {
+        // The oldest by age, not by value: sequence numbers wrap.
+        uint oldest = 0;
+        uint oldestAge = 0;
         foreach (var key in inFlight.Keys)
         {
-            return key;
+            var age = unchecked(nextSequence - key);
+            if (age > oldestAge)
+            {
+                oldest = key;
+                oldestAge = age;
+            }
         }
 
-        return 0;
+        return oldest;
     }
 }
 

@@ -72,7 +72,7 @@ public static partial class ShadowMonitorLabels
 				return false;
 			}
 
-			if (monitor.Name.Length > 0 && !IsValidDeviceName(monitor.Name))
+			if (monitor.Name == null || monitor.Name.Length > 0 && !IsValidDeviceName(monitor.Name))
 			{
 				return false;
 			}

@@ -38,6 +38,7 @@ public sealed class ViewerStreamNegotiator
 		{
 			Mode = ShadowStreamMode.Tiles;
 			ActiveConfig = null;
+			helloSent = false; // the host answered
 			return new ViewerNegotiationResult(ShadowStreamMode.Tiles, ResetAssembler: false);
 		}
 
