@@ -49,6 +49,14 @@ public class TunDeviceTests
 
             device.DisposeAsync().AsTask().GetAwaiter().GetResult();
             var again = TunDevice.Create(options);
+            // The link deleted underneath the running device: a reader is told why it can read no more.
+            using (var ipLinkDel = System.Diagnostics.Process.Start("ip", ["link", "del", "mtest0"]))
+            {
+                ipLinkDel.WaitForExit();
+            }
+
+            var fault = Assert.ThrowsAny<Exception>(() => again.ReadPacketAsync(buffer, CancellationToken.None).AsTask().GetAwaiter().GetResult());
+            Assert.IsType<IOException>(fault.InnerException);
             again.DeleteAdapterAsync(CancellationToken.None).AsTask().GetAwaiter().GetResult();
             Assert.False(File.Exists("/sys/class/net/mtest0/ifindex"));
         });

@@ -195,7 +195,7 @@ public static class ExitRouteManager
         if (!allowLan)
         {
             foreach (var prefix in PrivatePrefixes)
-                RunOk("ip", ["route", "add", "blackhole", prefix], benign: "File exists");
+                ok &= RunOk("ip", ["route", "add", "blackhole", prefix], benign: "File exists");
         }
         DeviceTrace.Info($"ExitRouteManager: fail-closed blackhole routes installed (allowLan={allowLan}, ok={ok}).");
         return ok;

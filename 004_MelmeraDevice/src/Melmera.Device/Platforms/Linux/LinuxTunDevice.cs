@@ -206,7 +206,8 @@ internal sealed partial class LinuxTunDevice : ITunDevice, IDisposable
 
             if (fd >= 0) { IgnoreException(() => LibcInterop.Close(fd)); }
 
-            if (thread is not null) { IgnoreException(() => thread!.Join()); }
+            // Bounded as in Stop: close() does not wake a read() blocked on the TUN fd.
+            if (thread is not null) { IgnoreException(() => _ = thread!.Join(TimeSpan.FromSeconds(2))); }
             if (cts is not null) { IgnoreException(cts.Dispose); }
 
             throw;
@@ -364,7 +365,7 @@ internal sealed partial class LinuxTunDevice : ITunDevice, IDisposable
                 .ReadAsync(cancellationToken)
                 .ConfigureAwait(false);
         }
-        catch (ChannelClosedException)
+        catch (ChannelClosedException ex) when (ex.InnerException is null)
         {
             throw new ObjectDisposedException(nameof(LinuxTunDevice));
         }
@@ -491,10 +492,14 @@ internal sealed partial class LinuxTunDevice : ITunDevice, IDisposable
                 if (r < 0)
                 {
                     ArrayPool<byte>.Shared.Return(packetBuffer);
+                    if (errno == LibcInterop.EINTR)
+                    {
+                        continue; // a signal interrupted the read: read again
+                    }
+
                     stopReason = $"read() returned {r}, errno={errno} ({LibcInterop.DescribeErrno(errno)})";
 
-                    // EBADF is the normal path when Stop() closed the fd;
-                    // EINTR ends the loop the same way.
+                    // EBADF is the normal path when Stop() closed the fd.
                     if (errno != LibcInterop.EBADF && errno != LibcInterop.EINTR && !cancellationToken.IsCancellationRequested)
                     {
                         DeviceTrace.Warning(

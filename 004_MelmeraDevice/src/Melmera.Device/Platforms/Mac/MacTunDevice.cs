@@ -253,7 +253,7 @@ internal sealed partial class MacTunDevice : ITunDevice, IAsyncDisposable
         {
             packet = await _incomingPackets.Reader.ReadAsync(cancellationToken).ConfigureAwait(false);
         }
-        catch (ChannelClosedException)
+        catch (ChannelClosedException ex) when (ex.InnerException is null)
         {
             throw new ObjectDisposedException(nameof(MacTunDevice));
         }
@@ -451,9 +451,14 @@ internal sealed partial class MacTunDevice : ITunDevice, IAsyncDisposable
 
                     if (bytesRead < 0)
                     {
-                        // EBADF (fd closed by Stop) and EINTR end the loop
-                        // quietly; any other errno is surfaced to readers.
+                        // EBADF (fd closed by Stop) ends the loop quietly and
+                        // EINTR reads again; any other errno is surfaced to readers.
                         ArrayPool<byte>.Shared.Return(rentedBuffer, clearArray: false);
+                        if (lastError == MacInterop.EINTR)
+                        {
+                            continue;
+                        }
+
                         exitReason = $"readv() returned {bytesRead}, errno={lastError} ({MacInterop.DescribeErrno(lastError)})";
                         if (lastError != MacInterop.EBADF && lastError != MacInterop.EINTR)
                         {

@@ -129,8 +129,10 @@ internal static class NicConfigurator
 		});
 
 		if (process == null) throw new InvalidOperationException($"Failed to start powershell. script='{script}'");
+		// Both pipes drain at once, so a full stderr pipe cannot stall the child while stdout is read.
+		var stderrRead = process.StandardError.ReadToEndAsync();
 		var stdout = process.StandardOutput.ReadToEnd();
-		var stderr = process.StandardError.ReadToEnd();
+		var stderr = stderrRead.GetAwaiter().GetResult();
 		process.WaitForExit();
 
 		if (process.ExitCode != 0)
@@ -192,20 +194,28 @@ internal static class NicConfigurator
 			return;
 		}
 
+		Exception? netshError = null;
 		try
 		{
 			SetMtuByGuidNetsh(adapterGuid, interfaceIndex, mtu, setIpv4, setIpv6);
+		}
+		catch (Exception ex)
+		{
+			netshError = ex;
+		}
+
+		var applied = false;
+		try
+		{
+			applied = WaitForExpectedMtu(adapterGuid, interfaceIndex, mtu, setIpv4, setIpv6, timeoutMilliseconds: 1500);
 		}
 		catch (Exception)
 		{
 		}
 
-		try
+		if (!applied)
 		{
-			_ = WaitForExpectedMtu(adapterGuid, interfaceIndex, mtu, setIpv4, setIpv6, timeoutMilliseconds: 1500);
-		}
-		catch (Exception)
-		{
+			throw new InvalidOperationException($"MTU {mtu} was not applied. adapterGuid={adapterGuid}", netshError);
 		}
 	}
 
@@ -638,8 +648,9 @@ internal static class NicConfigurator
 
 		if (process == null) throw new InvalidOperationException($"Failed to start netsh. arguments='{arguments}'");
 
+		var stderrRead = process.StandardError.ReadToEndAsync();
 		var stdout = process.StandardOutput.ReadToEnd();
-		var stderr = process.StandardError.ReadToEnd();
+		var stderr = stderrRead.GetAwaiter().GetResult();
 		process.WaitForExit();
 
 		if (process.ExitCode != 0)
