@@ -1,3 +1,5 @@
+using System.Reflection;
+using RALRAREX.Logging;
 using RALRAREX.Logging.Logging;
 using Xunit;
 
@@ -30,5 +32,18 @@ public class LoggerTests
 
         Logger.Stop();
         Assert.Contains("a record from the test", text);
+    }
+
+    [Fact]
+    public void LoggedExceptionsAndCsvRowsKeepEveryPart()
+    {
+        // A type-load exception whose loader-exception list has empty entries is still described.
+        var typeLoad = new ReflectionTypeLoadException([typeof(string), null], [null, new FileNotFoundException("gone.dll")]);
+        Assert.Contains("gone.dll", LogProvider.BuildExceptionMessagesAndInfos(typeLoad));
+
+        // Leading empty values keep their columns.
+        var row = new CSVRow();
+        row.Values.AddRange(["", "b", "c"]);
+        Assert.Equal(",b,c", row.GetRow());
     }
 }

@@ -12,7 +12,13 @@ namespace RALRAREX.Logging
             var list = new List<string>();
             var stack = new Stack<Assembly>();
 
-            stack.Push(Assembly.GetEntryAssembly());
+            var entryAssembly = Assembly.GetEntryAssembly();
+            if (entryAssembly == null)
+            {
+                yield break;
+            }
+
+            stack.Push(entryAssembly);
 
             do
             {
@@ -38,7 +44,12 @@ namespace RALRAREX.Logging
             if (assembly == null)
             {
                 var type = AppDomain.CurrentDomain.GetAssemblies()
-                .SelectMany(a => a.GetTypes())
+                .Where(a => !a.IsDynamic)
+                .SelectMany(a =>
+                {
+                    try { return a.GetTypes(); }
+                    catch (ReflectionTypeLoadException ex) { return ex.Types.Where(t => t != null).ToArray(); }
+                })
                 .FirstOrDefault(t => t.Name == "Startup" || t.Name == "Program");
 
                 assembly = type?.Assembly;

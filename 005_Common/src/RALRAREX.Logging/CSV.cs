@@ -15,9 +15,11 @@ namespace RALRAREX.Logging
         public string GetRow()
         {
             string row = "";
+            bool first = true;
             foreach (var s in Values)
             {
-                row += (row == "" ? "" : ",") + CSV.ToCSV(s);
+                row += (first ? "" : ",") + CSV.ToCSV(s);
+                first = false;
             }
             
             return row;

@@ -67,7 +67,7 @@ namespace RALRAREX.Logging
         }
         public static string ToFacebookStyleTimeAgo2(this DateTime dt)
         {
-            TimeSpan ts = new TimeSpan(DateTime.UtcNow.Ticks - dt.Ticks);
+            TimeSpan ts = new TimeSpan(DateTime.UtcNow.Ticks - dt.ToUniversalTime().Ticks);
             double delta = Math.Abs(ts.TotalSeconds);
 
 

@@ -65,7 +65,7 @@ namespace RALRAREX.Logging.Threads
         /// <summary>Only relevant when thread was started</summary>
         static long _activeThreads = 0;
 
-        private List<object> _objectsToPulseOnStop = new List<object>();
+        private System.Collections.Concurrent.ConcurrentQueue<object> _objectsToPulseOnStop = new System.Collections.Concurrent.ConcurrentQueue<object>();
 
         private object _stateLock = new object();
 
@@ -273,7 +273,7 @@ namespace RALRAREX.Logging.Threads
         /// <summary>Add an object to monitor to pulse it if over for threading flow rapidity</summary>
         public void AddObjectToPulseOnStop(object obj)
         {
-            _objectsToPulseOnStop.Add(obj);
+            _objectsToPulseOnStop.Enqueue(obj);
         }
 
         public ThreadPriority Priority { get; set; }

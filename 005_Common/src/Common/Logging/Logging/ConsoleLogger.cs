@@ -26,6 +26,7 @@ namespace RALRAREX.Logging.Logging
             string messageTypeName = logRecord.SenderTypeName;
             string objName = logRecord.SenderName;
             
+            Console.Write("[");
             Console.Write(messageTypeName);
 
             if (messageTypeName != "" && objName != "")

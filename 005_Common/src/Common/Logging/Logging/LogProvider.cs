@@ -195,7 +195,10 @@ namespace RALRAREX.Logging.Logging
                 foreach (Exception loaderException in loadException.LoaderExceptions)
                 {
                     stringBuilder.AppendLine($"-- Loader exception {loaderExceptionIndex}/{loadException.LoaderExceptions.Length} follows:");
-                    BuildExceptionMessagesAndInfos(loaderException, level + 1, stringBuilder);
+                    if (loaderException != null)
+                    {
+                        BuildExceptionMessagesAndInfos(loaderException, level + 1, stringBuilder);
+                    }
                     loaderExceptionIndex++;
                 }
             }

@@ -36,7 +36,7 @@ namespace RALRAREX.Logging.Logging
         // the oldest unread record is discarded to make room for the new one
         // (FullMode = DropOldest).
         //
-        // _droppedSinceLastReport counts records the channel refused; the worker
+        // _droppedSinceLastReport counts records the channel dropped or refused; the worker
         // surfaces the count as a single summary log line. _diagBuffer (below)
         // is the in-RAM diagnostics buffer and is unaffected by channel saturation.
         private readonly Channel<LogRecord> _logChannel = Channel.CreateBounded<LogRecord>(
@@ -46,11 +46,12 @@ namespace RALRAREX.Logging.Logging
                 SingleWriter = false,
                 FullMode = BoundedChannelFullMode.DropOldest,
                 AllowSynchronousContinuations = false
-            });
+            },
+            _ => Interlocked.Increment(ref _droppedSinceLastReport));
 
         private MThread _worker;
         private MTask _clientWorker;
-        private long _droppedSinceLastReport;
+        private static long _droppedSinceLastReport; // static: the channel's drop callback counts it (one Logger)
 
         // In-RAM diagnostics ring buffer — populated by Log (producer side),
         // read by DequeueAllDiagnosticsLogs. Independent of _logChannel:
