@@ -38,6 +38,10 @@ public class NetworkingProtocolTests
         Assert.False(responder.TryDecrypt(toResponder, out _, out var replay));
         Assert.Equal(NoiseDecryptFailureReason.NonceReusedOrOutOfOrder, replay);
 
+        // A malformed message1 to the established responder leaves its session working.
+        Assert.ThrowsAny<Exception>(() => responder.ProcessInitiatorMessage1([0, 3, 1, 2, 3]));
+        Assert.True(responder.TryDecrypt(initiator.Encrypt("still"u8.ToArray()), out plain, out _));
+
         // The responder expects another static key than the one the initiator holds.
         var (badInitiator, badResponder) = Handshake(a, b, KeyUtils.ExportPublicKeyBytes(NewKeyPem()));
         Assert.False(badResponder.TryDecrypt(badInitiator.Encrypt("x"u8.ToArray()), out _, out var reason));

@@ -105,6 +105,7 @@ public sealed class RelayClient : IAsyncDisposable
                 evicted = false;
                 tcp = client;
                 stream = s;
+                connectionCts?.Dispose(); // the previous connection's, cancelled when it dropped
                 connectionCts = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
                 Interlocked.Exchange(ref lastFrameTicks, Stopwatch.GetTimestamp());
                 Volatile.Write(ref consecutiveConnectFailures, 0);

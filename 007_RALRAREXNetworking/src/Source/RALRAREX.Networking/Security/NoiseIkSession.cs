@@ -116,6 +116,8 @@ public sealed partial class NoiseIkSession : IDisposable
                     return _responderMessage2Payload.ToArray();
                 }
 
+                // The new message1 is checked before the established session goes: a malformed one leaves it as it is.
+                CryptographicOperations.ZeroMemory(DeriveDh(_localStaticKey, ParseHandshakePayload(payload)));
                 ResetTransportState();
                 emitRenegotiated = true;
             }
