@@ -58,12 +58,19 @@ internal sealed class UpdateCommand(TextWriter output)
             throw new IOException("installing an update needs root (run it with sudo).");
         }
 
+        // The feed's SHA-256 is all that vouches for the package: a feed elsewhere than this machine comes over https.
+        if (feedUrl.Scheme != Uri.UriSchemeHttps && !feedUrl.IsLoopback)
+        {
+            throw new IOException($"the update feed {feedUrl} must be https to install from it.");
+        }
+
         var os = OperatingSystem.IsMacOS() ? "macos" : "linux";
         var architecture = options.Architecture ?? (RuntimeInformation.OSArchitecture == Architecture.X64 ? "amd64" : RuntimeInformation.OSArchitecture.ToString().ToLowerInvariant());
         var package = feed.Packages.FirstOrDefault(p => p.Version == plan.TargetVersion && p.Os == os && p.Architecture == architecture)
             ?? throw new IOException($"the feed has no {os}/{architecture} package of version {plan.TargetVersion}.");
 
-        var file = Path.Combine(Path.GetTempPath(), Path.GetFileName(package.Url));
+        // A folder of root's own (mode 700), not a name others can predict and place first in the shared temp folder.
+        var file = Path.Combine(Directory.CreateTempSubdirectory("melmera-update").FullName, Path.GetFileName(package.Url));
         await File.WriteAllBytesAsync(file, await http.GetByteArrayAsync(new Uri(feedUrl, package.Url)));
         var hash = Convert.ToHexString(SHA256.HashData(await File.ReadAllBytesAsync(file)));
         if (!string.Equals(hash, package.Sha256, StringComparison.OrdinalIgnoreCase))
@@ -86,7 +93,9 @@ internal sealed class UpdateCommand(TextWriter output)
         }
 
         using var process = Process.Start(info) ?? throw new IOException($"cannot start {installer}");
-        var log = await process.StandardOutput.ReadToEndAsync() + await process.StandardError.ReadToEndAsync();
+        var stdout = process.StandardOutput.ReadToEndAsync();
+        var stderr = process.StandardError.ReadToEndAsync();
+        var log = await stdout + await stderr;
         await process.WaitForExitAsync();
         if (process.ExitCode != 0)
         {
