@@ -62,7 +62,8 @@ internal sealed class ExitPointService
     private void ApplyExitSide(NodeMapState? map, string adapter)
     {
         var serve = map is not null && adapter.Length > 0 && map.Self.ExitPoint && state.AdvertiseExitPoint;
-        if (serve && forwarding is { } stale && stale != (adapter, OverlayCidr(map!.Self.AssignedIp)))
+        var cidr = serve ? OverlayCidr(map!.Self.AssignedIp) : string.Empty;
+        if (serve && forwarding is { } stale && stale != (adapter, cidr))
         {
             // The adapter or the overlay address changed: forwarding moves to the new ones.
             ExitRouteManager.DisableExitForwarding(stale.Adapter, stale.Cidr);
@@ -71,7 +72,6 @@ internal sealed class ExitPointService
 
         if (serve && forwarding is null)
         {
-            var cidr = OverlayCidr(map!.Self.AssignedIp);
             if (ExitRouteManager.EnableExitForwarding(adapter, cidr))
             {
                 forwarding = (adapter, cidr);

@@ -500,7 +500,7 @@ internal sealed partial class LinuxTunDevice : ITunDevice, IDisposable
                     stopReason = $"read() returned {r}, errno={errno} ({LibcInterop.DescribeErrno(errno)})";
 
                     // EBADF is the normal path when Stop() closed the fd.
-                    if (errno != LibcInterop.EBADF && errno != LibcInterop.EINTR && !cancellationToken.IsCancellationRequested)
+                    if (errno != LibcInterop.EBADF && !cancellationToken.IsCancellationRequested)
                     {
                         DeviceTrace.Warning(
                             $"LinuxTunDevice: receive loop fd={fd} name='{adapterName}' read error — " +

@@ -460,7 +460,7 @@ internal sealed partial class MacTunDevice : ITunDevice, IAsyncDisposable
                         }
 
                         exitReason = $"readv() returned {bytesRead}, errno={lastError} ({MacInterop.DescribeErrno(lastError)})";
-                        if (lastError != MacInterop.EBADF && lastError != MacInterop.EINTR)
+                        if (lastError != MacInterop.EBADF)
                         {
                             DeviceTrace.Warning($"MacTunDevice: receive loop fd={fd} name='{assignedName}' read error — {exitReason}");
                             workerError = new IOException($"utun readv() failed. errno={lastError} ({MacInterop.DescribeErrno(lastError)})");
