@@ -298,7 +298,7 @@ public sealed class BulkTransferOutbox
     private static byte[] ReadChunk(Transfer t, uint index)
     {
         var bytes = new byte[FileTransferLimits.PayloadLengthFor(t.Size, index, t.ChunkCount)];
-        t.Content.Seek((long)index * 32768L, SeekOrigin.Begin);
+        t.Content.Seek((long)index * FileChunk.MaxPayloadBytes, SeekOrigin.Begin);
         t.Content.ReadExactly(bytes);
         // Hash exactly once, in order: a retransmitted chunk is read again
         // and must not be appended to the digest twice.
@@ -320,7 +320,7 @@ public sealed class BulkTransferOutbox
         }
 
         var bytes = new byte[FileTransferLimits.PayloadLengthFor(t.Size, index, t.ChunkCount)];
-        t.Content.Seek((long)index * 32768L, SeekOrigin.Begin);
+        t.Content.Seek((long)index * FileChunk.MaxPayloadBytes, SeekOrigin.Begin);
         t.Content.ReadExactly(bytes);
         t.Hash.AppendData(bytes);
         t.HashedChunks++;
@@ -565,7 +565,7 @@ public sealed class FileTransferReceiver
         {
             try
             {
-                a.Sink.Write((long)chunk.ChunkIndex * 32768L, chunk.Payload.Span);
+                a.Sink.Write((long)chunk.ChunkIndex * FileChunk.MaxPayloadBytes, chunk.Payload.Span);
             }
             catch (Exception failed)
             {

@@ -10,12 +10,12 @@ public sealed record HostStreamCapabilities(IReadOnlyList<string> Codecs, int Wi
 
 /// <summary>
 /// What the host should do after an offer: emit the ShadowStreamConfig reply (always on a
-/// parsed offer) and, when <see cref="P:Melmera.Shadowing.HostStreamNegotiator.CanEmitVideo"/> ends up true,
+/// parsed offer) and, when <see cref="HostStreamNegotiator.CanEmitVideo"/> ends up true,
 /// start the video stream. Tiles stay the fallback when no codec matches.
 /// </summary>
 public readonly record struct HostNegotiationResult(ShadowStreamMode Mode, ShadowStreamConfig Config);
 
-/// <summary>Viewer-side counterpart of <see cref="T:Melmera.Shadowing.HostNegotiationResult"/>.</summary>
+/// <summary>Viewer-side counterpart of <see cref="HostNegotiationResult"/>.</summary>
 public readonly record struct ViewerNegotiationResult(ShadowStreamMode Mode, bool ResetAssembler);
 
 /// <summary>
@@ -73,7 +73,7 @@ public sealed class HostStreamNegotiator
 		{
 			foreach (var hostCodec in hostCodecs)
 			{
-				if (string.Equals(viewerCodec, hostCodec, System.StringComparison.OrdinalIgnoreCase))
+				if (string.Equals(viewerCodec, hostCodec, StringComparison.OrdinalIgnoreCase))
 				{
 					return hostCodec;
 				}

@@ -1,7 +1,7 @@
 namespace Melmera.Shadowing;
 
 /// <summary>
-/// Low bits for <see cref="InputKeyEvent.Flags"/>.
+/// Low bits for <see cref="InputKey.Flags"/>.
 /// </summary>
 public static class InputKeyFlags
 {

@@ -15,7 +15,7 @@ public readonly record struct KeyInjectionPlan(bool UseScanCode, bool Extended, 
 {
     public static KeyInjectionPlan From(InputKey key)
     {
-        return new KeyInjectionPlan(key.ScanCode != 0, (key.Flags & 1) != 0, !key.Down);
+        return new KeyInjectionPlan(key.ScanCode != 0, (key.Flags & InputKeyFlags.Extended) != 0, !key.Down);
     }
 
     public static InputKey ForCapturedKey(uint sequence, bool down, ushort virtualKey, ushort scanCode, bool extended)
@@ -25,7 +25,7 @@ public readonly record struct KeyInjectionPlan(bool UseScanCode, bool Extended, 
             return new InputKey(sequence, down, virtualKey, scanCode, 0);
         }
 
-        return new InputKey(sequence, down, virtualKey, 0, 1);
+        return new InputKey(sequence, down, virtualKey, 0, InputKeyFlags.Extended);
     }
 }
 

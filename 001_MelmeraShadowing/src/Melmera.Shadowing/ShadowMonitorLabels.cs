@@ -32,9 +32,9 @@ public static partial class ShadowMonitorLabels
 
 	public static string DescribeBackend(byte backend) => backend switch
 	{
-		1 => "DXGI",
-		2 => "BitBlt",
-		3 => "placeholder",
+		ShadowCaptureBackends.Dxgi => "DXGI",
+		ShadowCaptureBackends.BitBlt => "BitBlt",
+		ShadowCaptureBackends.Placeholder => "placeholder",
 		_ => "?"
 	};
 
@@ -54,7 +54,7 @@ public static partial class ShadowMonitorLabels
 			return false;
 		}
 
-		if (info.Monitors.Count > MaxNameChars)
+		if (info.Monitors.Count > ShadowSurfaceInfo.MaxMonitors)
 		{
 			return false;
 		}

@@ -23,9 +23,9 @@ public static class ShadowProtocol
 		return $"melmera-shadow-host-{shadowSessionId}";
 	}
 
-	public static readonly TimeSpan HeartbeatInterval = TimeSpan.FromSeconds(1L);
+	public static readonly TimeSpan HeartbeatInterval = TimeSpan.FromSeconds(1);
 
-	public static readonly TimeSpan HeartbeatTimeout = TimeSpan.FromSeconds(5L);
+	public static readonly TimeSpan HeartbeatTimeout = TimeSpan.FromSeconds(5);
 
-	public static readonly TimeSpan ConsentTimeout = TimeSpan.FromSeconds(30L);
+	public static readonly TimeSpan ConsentTimeout = TimeSpan.FromSeconds(30);
 }

@@ -3,7 +3,7 @@ using System;
 #nullable disable
 namespace Melmera.Shadowing;
 
-/// <summary>Token ↔ <see cref="T:Melmera.Shadowing.ShadowVideoCodec"/> conversion, shared by both ends of a session.</summary>
+/// <summary>Token ↔ <see cref="ShadowVideoCodec"/> conversion, shared by both ends of a session.</summary>
 public static class ShadowStreamCodecs
 {
 	public const string H264 = "h264";
@@ -11,7 +11,7 @@ public static class ShadowStreamCodecs
 	public const string Av1 = "av1";
 	public const string Vp9 = "vp9";
 
-	/// <summary>Unknown tokens collapse to <see cref="F:Melmera.Shadowing.ShadowVideoCodec.None"/>.</summary>
+	/// <summary>Unknown tokens collapse to <see cref="ShadowVideoCodec.None"/>.</summary>
 	public static ShadowVideoCodec ToCodecByte(string codec)
 	{
 		return codec?.ToLowerInvariant() switch

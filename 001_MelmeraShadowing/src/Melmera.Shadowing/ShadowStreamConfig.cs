@@ -4,13 +4,13 @@ using System.Text.Json.Serialization;
 namespace Melmera.Shadowing;
 
 /// <summary>
-/// Host's answer: the negotiated stream. <see cref="P:Melmera.Shadowing.ShadowStreamConfig.Codec"/> empty
+/// Host's answer: the negotiated stream. <see cref="Codec"/> empty
 /// means the host declined (no common codec) and stays on tiles.
 /// </summary>
 public sealed class ShadowStreamConfig
 {
 	[JsonPropertyName("protocolVersion")]
-	public int ProtocolVersion { get; set; } = 1;
+	public int ProtocolVersion { get; set; } = ShadowStreamProtocol.Version;
 
 	[JsonPropertyName("codec")]
 	public string Codec { get; set; } = string.Empty;

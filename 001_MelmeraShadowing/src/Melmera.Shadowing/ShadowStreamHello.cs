@@ -8,7 +8,7 @@ namespace Melmera.Shadowing;
 public sealed class ShadowStreamHello
 {
 	[JsonPropertyName("protocolVersion")]
-	public int ProtocolVersion { get; set; } = 1;
+	public int ProtocolVersion { get; set; } = ShadowStreamProtocol.Version;
 
 	[JsonPropertyName("codecs")]
 	public List<string> Codecs { get; set; } = new List<string>();

@@ -30,7 +30,7 @@ public sealed class ShadowVideoStreamHost
             config.BitrateKbps > 0 ? config.BitrateKbps : 4000,
             500,
             shardLen,
-            32);
+            ShadowBitrateController.ReorderShardBudget);
     }
 
     /// <summary>Total bytes emitted (approximate; for measurement tools).</summary>
@@ -63,7 +63,7 @@ public sealed class ShadowVideoStreamHost
         long total = 0;
         foreach (var p in packets)
         {
-            total += 32 + p.Payload.Length;
+            total += VideoPacket.HeaderBytes + p.Payload.Length;
         }
         Interlocked.Add(ref bytesSent, total);
         return packets;

@@ -13,7 +13,7 @@ public readonly record struct InputMouseMove(ushort XNorm, ushort YNorm)
 
     public byte[] Encode()
     {
-        byte[] bytes = new byte[4];
+        byte[] bytes = new byte[SizeBytes];
         BinaryPrimitives.WriteUInt16LittleEndian(bytes, XNorm);
         BinaryPrimitives.WriteUInt16LittleEndian(bytes.AsSpan(2), YNorm);
         return bytes;
@@ -22,7 +22,7 @@ public readonly record struct InputMouseMove(ushort XNorm, ushort YNorm)
     public static bool TryDecode(ReadOnlySpan<byte> body, out InputMouseMove move)
     {
         move = default;
-        if (body.Length != 4) return false;
+        if (body.Length != SizeBytes) return false;
         move = new InputMouseMove(
             BinaryPrimitives.ReadUInt16LittleEndian(body),
             BinaryPrimitives.ReadUInt16LittleEndian(body[2..]));

@@ -57,7 +57,7 @@ public sealed class ViewerStreamNegotiator
 		Mode == ShadowStreamMode.Tiles && helloSent && nowMs - helloSentAtMs >= TimeoutMs;
 
 	private static bool ConfigGeometryDiffers(ShadowStreamConfig a, ShadowStreamConfig b) =>
-		!string.Equals(a.Codec, b.Codec, System.StringComparison.OrdinalIgnoreCase)
+		!string.Equals(a.Codec, b.Codec, StringComparison.OrdinalIgnoreCase)
 		|| a.Width != b.Width
 		|| a.Height != b.Height;
 }

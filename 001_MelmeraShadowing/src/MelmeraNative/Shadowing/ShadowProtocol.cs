@@ -15,13 +15,13 @@ public static class ShadowCodec
     public static byte[] EncodeInBand(ShadowMessageType type, ulong sessionId, uint sequence, ReadOnlySpan<byte> body)
     {
         ThrowIfBodyTooLarge(body.Length);
-        var buffer = new byte[18 + body.Length];
+        var buffer = new byte[ShadowProtocol.InBandHeaderBytes + body.Length];
         buffer[0] = 1;
         buffer[1] = (byte)type;
         BinaryPrimitives.WriteUInt64LittleEndian(buffer.AsSpan(2, 8), sessionId);
         BinaryPrimitives.WriteUInt32LittleEndian(buffer.AsSpan(10, 4), sequence);
         BinaryPrimitives.WriteUInt32LittleEndian(buffer.AsSpan(14, 4), (uint)body.Length);
-        body.CopyTo(buffer.AsSpan(18));
+        body.CopyTo(buffer.AsSpan(ShadowProtocol.InBandHeaderBytes));
         return buffer;
     }
 
@@ -29,7 +29,7 @@ public static class ShadowCodec
     {
         message = default;
         var span = payload.Span;
-        if (span.Length < 18 || span[0] != 1)
+        if (span.Length < ShadowProtocol.InBandHeaderBytes || span[0] != 1)
         {
             return false;
         }
@@ -38,12 +38,12 @@ public static class ShadowCodec
         var sessionId = BinaryPrimitives.ReadUInt64LittleEndian(span.Slice(2, 8));
         var sequence = BinaryPrimitives.ReadUInt32LittleEndian(span.Slice(10, 4));
         var bodyLength = BinaryPrimitives.ReadUInt32LittleEndian(span.Slice(14, 4));
-        if (bodyLength > 61440u || span.Length != 18 + (int)bodyLength)
+        if (bodyLength > ShadowProtocol.MaxBodyBytes || span.Length != ShadowProtocol.InBandHeaderBytes + (int)bodyLength)
         {
             return false;
         }
 
-        message = new ShadowMessage((ShadowMessageType)type, sessionId, sequence, payload.Slice(18, (int)bodyLength));
+        message = new ShadowMessage((ShadowMessageType)type, sessionId, sequence, payload.Slice(ShadowProtocol.InBandHeaderBytes, (int)bodyLength));
         return true;
     }
 
@@ -51,11 +51,11 @@ public static class ShadowCodec
     public static byte[] EncodePipe(ShadowMessageType type, uint sequence, ReadOnlySpan<byte> body)
     {
         ThrowIfBodyTooLarge(body.Length);
-        var buffer = new byte[9 + body.Length];
+        var buffer = new byte[ShadowProtocol.PipeHeaderBytes + body.Length];
         buffer[0] = (byte)type;
         BinaryPrimitives.WriteUInt32LittleEndian(buffer.AsSpan(1, 4), sequence);
         BinaryPrimitives.WriteUInt32LittleEndian(buffer.AsSpan(5, 4), (uint)body.Length);
-        body.CopyTo(buffer.AsSpan(9));
+        body.CopyTo(buffer.AsSpan(ShadowProtocol.PipeHeaderBytes));
         return buffer;
     }
 
@@ -63,7 +63,7 @@ public static class ShadowCodec
     {
         message = default;
         var span = payload.Span;
-        if (span.Length < 9)
+        if (span.Length < ShadowProtocol.PipeHeaderBytes)
         {
             return false;
         }
@@ -71,20 +71,20 @@ public static class ShadowCodec
         var type = span[0];
         var sequence = BinaryPrimitives.ReadUInt32LittleEndian(span.Slice(1, 4));
         var bodyLength = BinaryPrimitives.ReadUInt32LittleEndian(span.Slice(5, 4));
-        if (bodyLength > 61440u || span.Length != 9 + (int)bodyLength)
+        if (bodyLength > ShadowProtocol.MaxBodyBytes || span.Length != ShadowProtocol.PipeHeaderBytes + (int)bodyLength)
         {
             return false;
         }
 
-        message = new ShadowMessage((ShadowMessageType)type, 0UL, sequence, payload.Slice(9, (int)bodyLength));
+        message = new ShadowMessage((ShadowMessageType)type, 0UL, sequence, payload.Slice(ShadowProtocol.PipeHeaderBytes, (int)bodyLength));
         return true;
     }
 
     private static void ThrowIfBodyTooLarge(int length)
     {
-        if (length > 61440)
+        if (length > ShadowProtocol.MaxBodyBytes)
         {
-            throw new ArgumentOutOfRangeException(nameof(length), length, $"Shadow message body exceeds {61440} bytes; split frames into bands instead.");
+            throw new ArgumentOutOfRangeException(nameof(length), length, $"Shadow message body exceeds {ShadowProtocol.MaxBodyBytes} bytes; split frames into bands instead.");
         }
     }
 }
@@ -102,21 +102,21 @@ public static class ShadowPipeFraming
     // Returns null on clean end-of-stream.
     public static async Task<ShadowMessage?> ReadAsync(Stream stream, CancellationToken cancellationToken)
     {
-        var header = new byte[9];
+        var header = new byte[ShadowProtocol.PipeHeaderBytes];
         if (!await TryReadExactAsync(stream, header, cancellationToken).ConfigureAwait(false))
         {
             return null;
         }
 
         var bodyLength = BinaryPrimitives.ReadUInt32LittleEndian(header.AsSpan(5, 4));
-        if (bodyLength > 61440u)
+        if (bodyLength > ShadowProtocol.MaxBodyBytes)
         {
-            throw new InvalidDataException($"Shadow pipe frame declares body of {bodyLength} bytes (max {61440}).");
+            throw new InvalidDataException($"Shadow pipe frame declares body of {bodyLength} bytes (max {ShadowProtocol.MaxBodyBytes}).");
         }
 
-        var frame = new byte[9 + (int)bodyLength];
+        var frame = new byte[ShadowProtocol.PipeHeaderBytes + (int)bodyLength];
         header.CopyTo(frame, 0);
-        if (bodyLength > 0 && !await TryReadExactAsync(stream, frame.AsMemory(9), cancellationToken).ConfigureAwait(false))
+        if (bodyLength > 0 && !await TryReadExactAsync(stream, frame.AsMemory(ShadowProtocol.PipeHeaderBytes), cancellationToken).ConfigureAwait(false))
         {
             throw new InvalidDataException("Shadow pipe stream ended mid-frame.");
         }

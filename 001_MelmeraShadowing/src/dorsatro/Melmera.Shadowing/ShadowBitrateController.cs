@@ -30,7 +30,7 @@ public sealed class ShadowBitrateController
         int maxKbps = 20_000,
         int startKbps = 4_000,
         int increaseKbps = 500,
-        int shardLen = 16 * 1024,
+        int shardLen = ShadowStreamProtocol.DefaultShardLenBytes,
         int reorderShardBudget = ReorderShardBudget)
     {
         if (minKbps <= 0 || maxKbps < minKbps)

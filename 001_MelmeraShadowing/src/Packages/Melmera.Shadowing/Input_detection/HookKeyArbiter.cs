@@ -39,7 +39,7 @@ public sealed class HookKeyArbiter
                 {
                     // Record the press so the teardown can release it.
                     remoteOwned.Add(extended
-                        ? new(virtualKey, scanCode, 1)
+                        ? new(virtualKey, scanCode, InputKeyFlags.Extended)
                         : new(virtualKey, scanCode, 0));
                 }
 
