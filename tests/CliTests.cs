@@ -79,7 +79,7 @@ public class CliTests
         summary.RecordSuccess(new Melmera.Daemon.DaemonPingSnapshot { TransportKind = "p2p", RoundTripTimeMilliseconds = 2, DisplayName = "member2" });
         summary.RecordSuccess(new Melmera.Daemon.DaemonPingSnapshot { TransportKind = "relay", RoundTripTimeMilliseconds = 4 });
         summary.RecordTimeout();
-        Assert.Equal((1, 1, 1), (summary.P2pCount, summary.ErpfServerCount, summary.TimeoutCount));
+        Assert.Equal((1, 1, 1), (summary.P2pCount, summary.RelayCount, summary.TimeoutCount));
         Assert.Equal("3 ms", summary.GetAverageRoundTripTimeText());
         Assert.Equal("member2", summary.DisplayName);
     }

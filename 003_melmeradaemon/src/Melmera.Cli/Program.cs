@@ -90,8 +90,7 @@ internal static class Program
 
     internal static bool TakeFlag(List<string> args, params string[] names)
     {
-        var found = args.RemoveAll(names.Contains) > 0;
-        return found;
+        return args.RemoveAll(names.Contains) > 0;
     }
 
     internal static bool ParseOnOff(string? text, string what) => text?.ToLowerInvariant() switch
@@ -367,9 +366,9 @@ internal sealed class Commands(DaemonClient daemon, TextWriter output)
             }
 
             output.WriteLine(
-                $"{summary.DisplayName} ({summary.AssignedIp}): {summary.P2pCount} direct, {summary.ErpfServerCount} relayed, " +
+                $"{summary.DisplayName} ({summary.AssignedIp}): {summary.P2pCount} direct, {summary.RelayCount} relayed, " +
                 $"{summary.TimeoutCount} lost, average {summary.GetAverageRoundTripTimeText()}");
-            failed |= summary.P2pCount + summary.ErpfServerCount == 0 || (options.UntilDirect && summary.P2pCount == 0);
+            failed |= summary.P2pCount + summary.RelayCount == 0 || (options.UntilDirect && summary.P2pCount == 0);
         }
 
         return failed ? 1 : 0;

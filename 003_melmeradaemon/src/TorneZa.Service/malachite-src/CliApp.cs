@@ -49,7 +49,7 @@ internal sealed class PingSummary
 
     public int P2pCount { get; private set; }
 
-    public int ErpfServerCount { get; private set; }
+    public int RelayCount { get; private set; }
 
     private int SuccessCount { get; set; }
 
@@ -73,7 +73,7 @@ internal sealed class PingSummary
         }
         else
         {
-            ErpfServerCount++;
+            RelayCount++;
         }
 
         SuccessCount++;
