@@ -5,7 +5,7 @@ namespace Melmera.Device;
 
 public static class DeviceTrace
 {
-    private static int minimumLevel = 3;
+    private static int minimumLevel = (int)DeviceTraceLevel.Warning;
     private static Action<DeviceTraceLevel, string>? sink;
 
     public static void Configure(Action<DeviceTraceLevel, string>? logSink, DeviceTraceLevel minLevel)
@@ -16,8 +16,7 @@ public static class DeviceTrace
 
     public static bool IsLevelEnabled(DeviceTraceLevel level)
     {
-        var minimumLevel = Volatile.Read(ref DeviceTrace.minimumLevel);
-        return (int)level >= minimumLevel;
+        return (int)level >= Volatile.Read(ref minimumLevel);
     }
 
     public static void Trace(string message)
