@@ -9,19 +9,18 @@ namespace RALRAREX.Logging.Logging
         public void Log(LogRecord logRecord)
         {           
             // write date time in gray
-            int color1 = (int)ConsoleColor.Gray;
-            Console.ForegroundColor = (ConsoleColor)color1;
+            Console.ForegroundColor = ConsoleColor.Gray;
 
             // default color - standard message from source
-            ConsoleColor color2 = (ConsoleColor)color1;
-            if (logRecord.Type == LogRecordType.Info) { color2 = ConsoleColor.White; }
-            else if (logRecord.Type == LogRecordType.Warning) { color2 = ConsoleColor.Yellow; }
-            else if (logRecord.Type == LogRecordType.Error) { color2 = ConsoleColor.Red; }
-            else if (logRecord.Type == LogRecordType.Output) { color2 = ConsoleColor.Cyan; }
+            ConsoleColor messageColor = ConsoleColor.Gray;
+            if (logRecord.Type == LogRecordType.Info) { messageColor = ConsoleColor.White; }
+            else if (logRecord.Type == LogRecordType.Warning) { messageColor = ConsoleColor.Yellow; }
+            else if (logRecord.Type == LogRecordType.Error) { messageColor = ConsoleColor.Red; }
+            else if (logRecord.Type == LogRecordType.Output) { messageColor = ConsoleColor.Cyan; }
 
             
             Console.ResetColor();
-            Console.ForegroundColor = color2;
+            Console.ForegroundColor = messageColor;
 
             string messageTypeName = logRecord.SenderTypeName;
             string objName = logRecord.SenderName;
@@ -40,7 +39,7 @@ namespace RALRAREX.Logging.Logging
                 Console.Write(objName);
             }
             
-            Console.ForegroundColor = color2;
+            Console.ForegroundColor = messageColor;
             Console.Write("] ");
             Console.WriteLine(logRecord.Message);
         }

@@ -176,7 +176,7 @@ namespace RALRAREX.Logging.Logging
                     {
                         continue;
                     }
-                    Log2(record);
+                    WriteRecord(record);
                     recordsSinceFlush++;
 
                     if (recordsSinceFlush >= FlushEveryNRecords || DateTime.UtcNow - lastFlushTime >= FlushInterval)
@@ -192,7 +192,7 @@ namespace RALRAREX.Logging.Logging
                 long dropped = Interlocked.Exchange(ref _droppedSinceLastReport, 0);
                 if (dropped > 0)
                 {
-                    Log2(new LogRecord(
+                    WriteRecord(new LogRecord(
                         $"Logger channel saturated: dropped {dropped} oldest records",
                         LogRecordType.Warning));
                     recordsSinceFlush++;
@@ -213,7 +213,7 @@ namespace RALRAREX.Logging.Logging
             {
                 if (remaining != null)
                 {
-                    Log2(remaining);
+                    WriteRecord(remaining);
                 }
             }
 
@@ -221,7 +221,7 @@ namespace RALRAREX.Logging.Logging
             Trace.Listeners.Remove(mjTraceListener);
             mjTraceListener.Dispose();
 
-            Log2(new LogRecord("=== Stopped logger worker ===", LogRecordType.Info));
+            WriteRecord(new LogRecord("=== Stopped logger worker ===", LogRecordType.Info));
             FlushFileStream();
         }
 
@@ -241,7 +241,7 @@ namespace RALRAREX.Logging.Logging
         }
 
         //==============================================
-        private void Log2(LogRecord logRecord)
+        private void WriteRecord(LogRecord logRecord)
         {
             if (LogToConsoleEnabled)
             {
@@ -253,17 +253,13 @@ namespace RALRAREX.Logging.Logging
                 LogToFile(logRecord);
             }
 
-            OnlogRecordAdded(logRecord);
+            OnLogRecordAdded(logRecord);
         }
 
         //==============================================
-        private void OnlogRecordAdded(LogRecord logRecord)
+        private void OnLogRecordAdded(LogRecord logRecord)
         {
-            Action<LogRecord> temp = LogRecordAdded;
-            if (temp != null)
-            {
-                temp(logRecord);
-            }
+            LogRecordAdded?.Invoke(logRecord);
         }
 
         private void FlushFileStream()
@@ -327,9 +323,9 @@ namespace RALRAREX.Logging.Logging
 
                     _logFileNoCreateUntil = DateTime.UtcNow.AddSeconds(30);
 
-                    LogRecord logRecord2 = new LogRecord($"Could not write to log file: {ex.Message}", type: LogRecordType.Error);
-                    LogToConsole(logRecord2);
-                    OnlogRecordAdded(logRecord2);
+                    LogRecord failureRecord = new LogRecord($"Could not write to log file: {ex.Message}", type: LogRecordType.Error);
+                    LogToConsole(failureRecord);
+                    OnLogRecordAdded(failureRecord);
                 }
             }
 
@@ -350,9 +346,9 @@ namespace RALRAREX.Logging.Logging
                 }
                 catch (Exception ex)
                 {
-                    LogRecord logRecord2 = new LogRecord($"Could not write to log file: {ex.Message}", type: LogRecordType.Error);
-                    LogToConsole(logRecord2);
-                    OnlogRecordAdded(logRecord2);
+                    LogRecord failureRecord = new LogRecord($"Could not write to log file: {ex.Message}", type: LogRecordType.Error);
+                    LogToConsole(failureRecord);
+                    OnLogRecordAdded(failureRecord);
 
                     _fileStream.Close();
                     _fileStream.Dispose();
@@ -391,18 +387,17 @@ namespace RALRAREX.Logging.Logging
         private void LogToConsole(LogRecord logRecord)
         {
             // write date time in gray
-            int color1 = (int)ConsoleColor.Gray;
-            Console.ForegroundColor = (ConsoleColor)color1;
+            Console.ForegroundColor = ConsoleColor.Gray;
 
             // default color - standard message from source
-            ConsoleColor color2 = (ConsoleColor)color1;
-            if (logRecord.Type == LogRecordType.Info) { color2 = ConsoleColor.White; }
-            else if (logRecord.Type == LogRecordType.Warning) { color2 = ConsoleColor.Yellow; }
-            else if (logRecord.Type == LogRecordType.Error) { color2 = ConsoleColor.Red; }
-            else if (logRecord.Type == LogRecordType.Output) { color2 = ConsoleColor.Cyan; }
+            ConsoleColor messageColor = ConsoleColor.Gray;
+            if (logRecord.Type == LogRecordType.Info) { messageColor = ConsoleColor.White; }
+            else if (logRecord.Type == LogRecordType.Warning) { messageColor = ConsoleColor.Yellow; }
+            else if (logRecord.Type == LogRecordType.Error) { messageColor = ConsoleColor.Red; }
+            else if (logRecord.Type == LogRecordType.Output) { messageColor = ConsoleColor.Cyan; }
 
             Console.ResetColor();
-            Console.ForegroundColor = color2;
+            Console.ForegroundColor = messageColor;
 
             string messageTypeName = logRecord.SenderTypeName;
             string objName = logRecord.SenderName;
@@ -420,13 +415,13 @@ namespace RALRAREX.Logging.Logging
                 Console.Write(objName);
             }
 
-            Console.ForegroundColor = color2;
+            Console.ForegroundColor = messageColor;
             Console.Write("] ");
             Console.WriteLine(logRecord.Message);
         }
 
         //==============================================
-        private void CleanupOldLogFiles(string logsDir, int MaxLogsFilesToKeep = 5)
+        private void CleanupOldLogFiles(string logsDir, int maxFilesToKeep = 5)
         {
             try
             {
@@ -436,7 +431,7 @@ namespace RALRAREX.Logging.Logging
                     .OrderByDescending(f => f.CreationTimeUtc)
                     .ToList();
 
-                if (files.Count <= MaxLogsFilesToKeep)
+                if (files.Count <= maxFilesToKeep)
                 {
                     return;
                 }
