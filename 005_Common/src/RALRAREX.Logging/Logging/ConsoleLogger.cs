@@ -1,98 +1,47 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 
 namespace RALRAREX.Logging.Logging
 {
     public class ConsoleLogger
     {
-        int[] _fieldSizes;
-        public ConsoleLogger()
-        {
-        }
-
+        //==============================================
         public void Log(LogRecord logRecord)
-        {
-            ConsoleColor fore = ConsoleColor.Red;
-            ConsoleColor back = ConsoleColor.Black;
+        {           
+            // write date time in gray
+            Console.ForegroundColor = ConsoleColor.Gray;
 
-            switch (logRecord.Type)
-            {
-                case LogRecordType.Info:
-                    fore = ConsoleColor.White;
-                    back = ConsoleColor.Black;
-                    break;
-                case LogRecordType.Warning:
-                    fore = ConsoleColor.White;
-                    back = ConsoleColor.DarkYellow;
-                    break;
-                case LogRecordType.Error:
-                    fore = ConsoleColor.White;
-                    back = ConsoleColor.DarkRed;
-                    break;
-                case LogRecordType.Trace:
-                    fore = ConsoleColor.Gray;
-                    back = ConsoleColor.Black;
-                    break;
-                case LogRecordType.Output:
-                    fore = ConsoleColor.White;
-                    back = ConsoleColor.DarkCyan;
-                    break;
-            }
+            // default color - standard message from source
+            ConsoleColor messageColor = ConsoleColor.Gray;
+            if (logRecord.Type == LogRecordType.Info) { messageColor = ConsoleColor.White; }
+            else if (logRecord.Type == LogRecordType.Warning) { messageColor = ConsoleColor.Yellow; }
+            else if (logRecord.Type == LogRecordType.Error) { messageColor = ConsoleColor.Red; }
+            else if (logRecord.Type == LogRecordType.Output) { messageColor = ConsoleColor.Cyan; }
 
-            LogField(0, logRecord.Type.ToString(), 8, fore, back);
-            LogField(1, logRecord.SenderTypeName, 20, fore, back);
-            LogField(2, logRecord.SenderName, 40, fore, back);
-            LogField(3, logRecord.Message, 150, fore, back, true);
             
-        }
-        void LogField(int index,string text,int minWidth, ConsoleColor fore,ConsoleColor back, bool eol = false)
-        {
-            string s = text == null ? "" : text;
+            Console.ResetColor();
+            Console.ForegroundColor = messageColor;
 
-            int length = Math.Max(minWidth, s.Length);
+            string messageTypeName = logRecord.SenderTypeName;
+            string objName = logRecord.SenderName;
             
-            if(_fieldSizes == null)
-            {
-                _fieldSizes = new int[index + 1];
-            }
-            else
-            if(_fieldSizes.Length < index + 1)
-            {
-                var newSizes = new int[index + 1];
+            Console.Write("[");
+            Console.Write(messageTypeName);
 
-                _fieldSizes.CopyTo(newSizes, 0);
-
-                _fieldSizes = newSizes;
+            if (messageTypeName != "" && objName != "")
+            {
+                Console.Write(":");
             }
 
-            if (_fieldSizes[index] < length)
+            if (objName != "")
             {
-                _fieldSizes[index] = length;
-            }
-            else
-            if (_fieldSizes[index] > length)
-            {
-                length = _fieldSizes[index];
-            }
-
-            if(s.Length < length)
-            {
-                s = s.PadRight(length, ' ');
+                Console.ForegroundColor = ConsoleColor.Green;
+                Console.Write(objName);
             }
             
-            Console.ForegroundColor = fore;
-            Console.BackgroundColor = back;
-            Console.Write(s);
-
-            if (eol)
-            {
-                Console.WriteLine();
-            }
-            else
-            {
-                Console.Write(" | ");
-            }
+            Console.ForegroundColor = messageColor;
+            Console.Write("] ");
+            Console.WriteLine(logRecord.Message);
         }
     }
 }
