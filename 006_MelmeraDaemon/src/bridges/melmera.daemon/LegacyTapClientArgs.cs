@@ -36,7 +36,7 @@ internal static class LegacyTapClientArgs
 
     public static IReadOnlyDictionary<string, string> BuildOverrides(string[] args)
     {
-        var previousMemory = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        var overrides = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         var announced = new List<string>();
 
         for (var i = 0; i < args.Length; i++)
@@ -72,12 +72,12 @@ internal static class LegacyTapClientArgs
                 value = "true";
 
             if (value is not null)
-                previousMemory[configKey] = value;
+                overrides[configKey] = value;
         }
 
         for (var index = 0; index < announced.Count; index++)
-            previousMemory[$"TapClient:Relay:LocalAnnouncedEndpoints:{index}"] = announced[index];
+            overrides[$"TapClient:Relay:LocalAnnouncedEndpoints:{index}"] = announced[index];
 
-        return previousMemory;
+        return overrides;
     }
 }

@@ -68,7 +68,7 @@ internal static class MjLoggingBootstrapper
                 return;
 
             Volatile.Write(ref debugLogsEnabled, 0);
-            NetworkTrace.Configure((Action<NetworkTraceLevel, string>?)null, NetworkTraceLevel.Warning);
+            NetworkTrace.Configure(null, NetworkTraceLevel.Warning);
             Logger.Log("Stopping RALRAREX logger.", LogRecordType.Info);
             Logger.Stop();
             initialized = false;
@@ -79,11 +79,9 @@ internal static class MjLoggingBootstrapper
     {
         Volatile.Write(ref debugLogsEnabled, enabled ? 1 : 0);
 
-        Action<NetworkTraceLevel, string> networkSink = LogNetworkTrace;
-        NetworkTrace.Configure(networkSink, enabled ? NetworkTraceLevel.Trace : NetworkTraceLevel.Warning);
+        NetworkTrace.Configure(LogNetworkTrace, enabled ? NetworkTraceLevel.Trace : NetworkTraceLevel.Warning);
 
-        Action<DeviceTraceLevel, string> deviceSink = LogDeviceTrace;
-        DeviceTrace.Configure(deviceSink, enabled ? DeviceTraceLevel.Trace : DeviceTraceLevel.Info);
+        DeviceTrace.Configure(LogDeviceTrace, enabled ? DeviceTraceLevel.Trace : DeviceTraceLevel.Info);
 
         if (writeAuditLog)
         {
