@@ -38,9 +38,7 @@ public sealed class HookKeyArbiter
                 if (ours < 0)
                 {
                     // Record the press so the teardown can release it.
-                    remoteOwned.Add(extended
-                        ? new(virtualKey, scanCode, InputKeyFlags.Extended)
-                        : new(virtualKey, scanCode, 0));
+                    remoteOwned.Add(new(virtualKey, scanCode, extended ? InputKeyFlags.Extended : (ushort)0));
                 }
 
                 return HookKeyDecision.Forward;
